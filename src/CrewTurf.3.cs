@@ -32,7 +32,7 @@ namespace GTA4Overhaul
             Vehicle pcar = null;
             try { pleaf = pl.isInVehicle(); if (pleaf) pcar = pl.CurrentVehicle; } catch { }
             bool getting = false;
-            try { getting = !pleaf && Native.Function.Call<bool>("IS_CHAR_GETTING_IN_TO_A_CAR", Compat.A(pl)); } catch { }
+            try { getting = !pleaf && Function.Call<bool>("IS_CHAR_GETTING_IN_TO_A_CAR", Compat.A(pl)); } catch { }
             // lastCarTick marks the last tick the player was in or boarding a car. The LEAVE
             // orders and the short-lived teleport after leaving a car both measure their time from
             // it.
@@ -161,7 +161,7 @@ namespace GTA4Overhaul
             // not one of ours, not a cop
             if (!pleaf && !getting && Player.WantedLevel == 0)
             {
-                try { melee = Native.Function.Call<bool>("IS_CHAR_IN_MELEE_COMBAT", Compat.A(pl)); } catch { }
+                try { melee = Function.Call<bool>("IS_CHAR_IN_MELEE_COMBAT", Compat.A(pl)); } catch { }
                 if (melee || Bus.Shooting())
                 {
                     Ped[] aps = null;

@@ -225,7 +225,7 @@ namespace GTA4Overhaul
             Phone.Send("EMPIRE", r);
         }
 
-        void OnKeyDown(object sender, KeyEventArgs e)
+        void OnKeyDown(object sender, GTA.KeyEventArgs e)
         {
             // The debug screen only toggles when Debug is switched on in the
             // settings.

@@ -64,4 +64,10 @@ namespace GTA4Overhaul
         public int DownAt;
         public Ped Chasing;
     }
+
+    // Member.Role values that the crew code names.
+    internal static class MemberLook
+    {
+        public const int Dealer = 1;
+    }
 }

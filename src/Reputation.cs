@@ -92,7 +92,7 @@ namespace GTA4Overhaul
             if (Recent.Count > 6) Recent.RemoveAt(0);
             try { if (ms > 0 && Math.Abs(0) == 0) Game.DisplayText(text, ms); } catch { }
         }
-        public static void Add(string track, float amount, string why)
+        public static void Add(string track, float amount, string why = null)
         {
             Load();
             // Unknown track names and zero amounts change nothing and are not saved.

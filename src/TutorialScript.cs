@@ -124,7 +124,7 @@ namespace GTA4Overhaul
             catch (Exception ex) { LogOnce("Tutorial: " + ex.Message); }
         }
 
-        private void OnKeyDown(object sender, KeyEventArgs e)
+        private void OnKeyDown(object sender, GTA.KeyEventArgs e)
         {
             try
             {

@@ -202,7 +202,7 @@ namespace GTA4Overhaul
             if (!legal && Util.CopSees(s, 25f)) Bus.RaiseHeat(Player, 1, "A cop saw the weapon deal!");
         }
 
-        private void OnKeyDown(object sender, KeyEventArgs e)
+        private void OnKeyDown(object sender, GTA.KeyEventArgs e)
         {
             try
             {
