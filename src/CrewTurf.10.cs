@@ -526,7 +526,7 @@ namespace GTA4Overhaul
                 try { gang = Gangs.NativeGang(kv.Key, Boroughs.Island(where)); } catch { }
                 if (gang < 0) continue;
                 // Leader 0 marks a coup turf; bought turfs get 1.
-                turfs.Add(new Turf { Name = DistrictName(where, kv.Key), Gang = gang, Pos = where, Leader = 0 });
+                turfs.Add(new Turf { Name = Boroughs.Turf(where), Gang = gang, Pos = where, Leader = 0 });
                 trust.Remove(kv.Key);
                 Raids.Protect(kv.Key, Raids.RandomProtectMinutes()); // fresh turf: cops stay away for a while
                 RefreshGangs();

@@ -171,7 +171,7 @@ namespace GTA4Overhaul
             Save();
         }
 
-        Turf FindTurf(string zone) { foreach (Turf t in turfs) if (t.Name == zone) return t; return null; }
+        Turf FindTurf(string zone) { foreach (Turf t in turfs) if (Boroughs.Norm(t.Name) == Boroughs.Norm(zone)) return t; return null; }
 
         Turf TurfAt(Ped pl) { return FindTurf(curZone); }
 

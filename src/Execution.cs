@@ -20,6 +20,9 @@ namespace GTA4Overhaul
         {
             Boot.Enter("Execution");
             Interval = 250;
+            Tick += OnTick;
+            KeyDown += OnKey;
+            PerFrameDrawing += OnDraw;
             Boot.Done("Execution");
         }
 

@@ -985,9 +985,9 @@ namespace GTA4Overhaul
             }
             menu.Add(-1, "BUTCHERS (ruthless: bats, knives, Molotovs, shotguns when shot at) - sends a message");
             if (bt != null)
-                menu.Add(-1, "The BUTCHERS are with you (" + Math.Max(0, (240000 - (now - bt.Start)) / 1000) + " s left)");
+                menu.Add(-1, "   The BUTCHERS are with you (" + Math.Max(0, (240000 - (now - bt.Start)) / 1000) + " s left)");
             else if (now < nextButcherBackup)
-                menu.Add(-1, "The butchers can come again in " + (nextButcherBackup - now) / 1000 + " s");
+                menu.Add(-1, "   The butchers can come again in " + (nextButcherBackup - now) / 1000 + " s");
             else
                 menu.Add(4, "Call the BUTCHERS as backup: 3 ruthless men arrive by car and fight at your side with SHOTGUNS and MOLOTOVS, 4 minutes  ("
                     + Money((int)(ServiceRules.ButcherBackupPrice * Rep.BackupMul())) + ")");

@@ -1028,7 +1028,7 @@ namespace GTA4Overhaul
             else if (taxi.Stage == 4)
             {
                 // Driving off, despawn a while later
-                if (now - taxi.StageAt == 0 || now - taxi.StageAt < 600)
+                if (now - taxi.StageAt < Interval + 600)
                 {
                     try { taxi.Crew[0].Task.CruiseWithVehicle(taxi.Car, 25f, true); }
                     catch { }

@@ -527,7 +527,7 @@ namespace GTA4Overhaul
         // ----------------------------------------------------- the fight -----
         private void TickRaid(Ped pl, int now)
         {
-            if (Raids.Blocked(activeZone)) { EndRaid(); return; } // the raid stops the moment the zone is blocked
+            if (!Raids.Blocked(activeZone)) { EndRaid(); return; } // the raid stops the moment the zone is no longer frozen
 
             float dist = Ui.Dist2D(pl.Position, activeCenter);
             // Teams spawn only once the player comes within 480 of the centre. Until then the raid
