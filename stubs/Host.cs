@@ -123,6 +123,7 @@ namespace GTA
                     {
                         listed = Sim.Peds.Where(p => p.alive && p != Me).Cast<Entity>().Concat(Sim.Vehicles.Where(x => x.alive))
                             .Where(e => e.Position.DistanceTo(Me.Position) < 150f).OrderBy(e => e.Position.DistanceTo(Me.Position)).ToList();
+                        Output("you: $" + Sim.Player.Money + ", wanted " + Sim.Player.WantedLevel + ", health " + Me.Health + ", " + (Me.CurrentVehicle != null ? "in " + Me.CurrentVehicle.Model.Name : "on foot") + " at " + Me.Position + " in " + Map.ZoneAt(Me.Position).Name);
                         for (int i = 0; i < listed.Count; i++)
                         {
                             Entity e = listed[i];
@@ -132,6 +133,9 @@ namespace GTA
                                 + (b != null ? "  blip " + b.Color + (b.Name.Length > 0 ? " \"" + b.Name + "\"" : "") : ""));
                         }
                         if (listed.Count == 0) Output("[nothing near]");
+                        // The map's blips that the scripts placed, as the player sees them on the radar.
+                        foreach (Blip b in Sim.Blips.Where(b => b.Owner == null && b.Type == BlipType.Coordinate))
+                            Output("   blip " + b.Color + (b.Name.Length > 0 ? " \"" + b.Name + "\"" : "") + " at " + b.Position + (b.RouteActive ? " (route)" : ""));
                         return;
                     }
                 case "enter": if (item is Vehicle car) { car.Seat(Me, VehicleSeat.Driver); Frame(); Output("[in " + car.Model.Name + "]"); } return;

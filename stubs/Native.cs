@@ -75,6 +75,13 @@ namespace GTA.Native
                 case "SET_TIME_SCALE": Sim.TimeScale = a[0].Float; return null;
                 case "GET_MAP_AREA_FROM_COORDS": return Map.ZoneAt(new Vector3(a[0].Float, a[1].Float, a[2].Float)).Area;
                 case "GET_STRING_FROM_TEXT_FILE": return Map.Text((string)a[0].Value);
+                case "FIRE_SINGLE_BULLET":
+                    {
+                        Vector3 at = new Vector3(a[3].Float, a[4].Float, a[5].Float);
+                        Ped hit = Sim.Peds.Where(p => p.alive && p.isAlive && p.Position.DistanceTo(at) < 1.5f).OrderBy(p => p.Position.DistanceTo(at)).FirstOrDefault();
+                        if (hit != null) hit.Hurt(null, Weapon.Handgun_Glock, a[6].Int);
+                        return null;
+                    }
                 case "CLEAR_AREA_OF_COPS":
                     {
                         Vector3 c = new Vector3(a[0].Float, a[1].Float, a[2].Float);

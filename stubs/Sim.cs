@@ -31,6 +31,7 @@ namespace GTA
             Peds.Clear(); Vehicles.Clear(); Objects.Clear(); Blips.Clear(); Natives.Clear();
             GameMinutes = 9 * 60; TimeScale = 1f;
             Ped me = new Ped(new Model("PLAYER"), new Vector3(200f, 200f, Map.GroundZ)) { PedType = PedType.Player, RelationshipGroup = RelationshipGroup.Player, MaxHealth = 200, Health = 200 };
+            me.Weapons.Glock.Ammo = 60; me.Weapons.Glock.Select();
             Peds.Add(me);
             Player = new Player(me) { Money = 5000 };
             foreach (var pl in Map.Places) Blip.Add(new Vector3(pl.Item2, pl.Item3, Map.GroundZ), null).Setup(pl.Item1, pl.Item4);

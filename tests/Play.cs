@@ -13,9 +13,12 @@ namespace GTA4Overhaul.Tests
         public readonly string Folder;
         public readonly int Started;
 
-        public Play()
+        // files: name, text, name, text... put in the game folder before the scripts load.
+        public Play(params string[] files)
         {
             Folder = Path.Combine(Path.GetTempPath(), "gta4test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            for (int i = 0; i + 1 < files.Length; i += 2) System.IO.File.WriteAllText(Path.Combine(Folder, files[i]), files[i + 1]);
             string dir = Path.GetDirectoryName(typeof(Host).Assembly.Location);
             domain = AppDomain.CreateDomain(Folder, null, new AppDomainSetup { ApplicationBase = dir });
             Host = (Host)domain.CreateInstanceAndUnwrap(typeof(Host).Assembly.FullName, typeof(Host).FullName, false, 0, null, new object[] { Folder }, null, null);
@@ -29,6 +32,31 @@ namespace GTA4Overhaul.Tests
             foreach (string c in commands) shown += Host.Command(c);
             return shown;
         }
+
+        // The number that list gives the first thing whose line holds text.
+        public string Number(string text)
+        {
+            foreach (string line in Host.Command("list").Split('\n'))
+                if (line.Contains(text) && char.IsDigit(line[0])) return line.Substring(0, line.IndexOf('.'));
+            throw new InvalidOperationException("nothing near like " + text);
+        }
+
+        public string Screen() { return Host.Command("screen"); }
+
+        // Moves the open menu's cursor to the first row that holds text, then confirms it.
+        public string Pick(string text)
+        {
+            for (int i = 0; i < 80; i++)
+            {
+                foreach (string line in Screen().Split('\n'))
+                    if (line.StartsWith("> ") && line.Contains(text)) return Do("NumPad5");
+                Host.Command("NumPad2");
+            }
+            throw new InvalidOperationException("no menu row " + text + " in\n" + Screen());
+        }
+
+        // The last pager message, replayed with the pager key.
+        public string Pager() { Do("Delete", "wait 1500"); return Screen(); }
 
         public string File(string name) { string p = Path.Combine(Folder, name); return System.IO.File.Exists(p) ? System.IO.File.ReadAllText(p) : null; }
 
