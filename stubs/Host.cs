@@ -115,7 +115,7 @@ namespace GTA
                     }
                 case "spawn":
                     {
-                        Vector3 at = Me.Position + new Vector3(2f + (float)Sim.Rng.NextDouble() * 2f, 1f, 0);
+                        Vector3 at = Me.Position + new Vector3(1.5f + (float)Sim.Rng.NextDouble(), 0.5f, 0);
                         if (w[1] == "car") World.CreateVehicle(new Model(w[2]), at); else World.CreatePed(new Model(w[2]), at);
                         Frame(); Output("[spawned " + w[2] + "]"); return;
                     }
@@ -129,12 +129,12 @@ namespace GTA
                             Entity e = listed[i];
                             Blip b = Sim.Blips.FirstOrDefault(x => x.Owner == e);
                             int hp = e is Ped p ? p.Health : ((Vehicle)e).Health;
-                            Output((i + 1) + ". " + (e is Ped ? "ped " : "car ") + e.Model.Name + "  " + e.Position.DistanceTo(Me.Position).ToString("0") + " m  health " + hp
+                            Output((i + 1) + ". " + (e is Ped ? "ped " : "car ") + e.Model.Name + "  " + e.Position.DistanceTo(Me.Position).ToString("0") + " m  health " + hp + "  at " + (int)e.Position.X + " " + (int)e.Position.Y
                                 + (b != null ? "  blip " + b.Color + (b.Name.Length > 0 ? " \"" + b.Name + "\"" : "") : ""));
                         }
                         if (listed.Count == 0) Output("[nothing near]");
                         // The map's blips that the scripts placed, as the player sees them on the radar.
-                        foreach (Blip b in Sim.Blips.Where(b => b.Owner == null && b.Type == BlipType.Coordinate))
+                        foreach (Blip b in Sim.Blips.Where(b => b.Owner == null && b.Type == BlipType.Coordinate && b.Position.DistanceTo(Me.Position) < 1000f))
                             Output("   blip " + b.Color + (b.Name.Length > 0 ? " \"" + b.Name + "\"" : "") + " at " + b.Position + (b.RouteActive ? " (route)" : ""));
                         return;
                     }

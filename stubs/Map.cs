@@ -28,10 +28,10 @@ namespace GTA
             new Zone { Label = "FIREP", Name = "Firefly Projects", Street = "Hardtack Ave", Area = 0, X0 = 600, Y0 = 0, X1 = 1200, Y1 = 600 },
             new Zone { Label = "SOHAN", Name = "South Bohan", Street = "Grummer Rd", Area = 1, X0 = 0, Y0 = 600, X1 = 600, Y1 = 1200 },
             new Zone { Label = "LITAL", Name = "Little Italy", Street = "Mohanet Ave", Area = 2, X0 = 600, Y0 = 600, X1 = 1200, Y1 = 1200 },
-            new Zone { Label = "CHITO", Name = "Chinatown", Street = "Bismarck Ave", Area = 2, X0 = 1200, Y0 = 600, X1 = 1800, Y1 = 1200 },
-            new Zone { Label = "MIDPE", Name = "Middle Park East", Street = "Columbus Ave", Area = 2, X0 = 1200, Y0 = 0, X1 = 1800, Y1 = 600 },
+            new Zone { Label = "CHITO", Name = "Chinatown", Street = "Columbus Ave", Area = 2, X0 = 1200, Y0 = 600, X1 = 1800, Y1 = 1200 },
+            new Zone { Label = "MIDPE", Name = "Middle Park East", Street = "Bismarck Ave", Area = 2, X0 = 1200, Y0 = 0, X1 = 1800, Y1 = 600 },
             new Zone { Label = "ALDCI", Name = "Alderney City", Street = "Exeter Ave", Area = 3, X0 = 1800, Y0 = 0, X1 = 2400, Y1 = 600 },
-            new Zone { Label = "LEFTW", Name = "Leftwood", Street = "Mill St", Area = 3, X0 = 1800, Y0 = 600, X1 = 2400, Y1 = 1200 },
+            new Zone { Label = "LEFTW", Name = "Leftwood", Street = "Sacramento Ave", Area = 3, X0 = 1800, Y0 = 600, X1 = 2400, Y1 = 1200 },
         };
 
         // The game's own map blips: (icon, x, y, name).

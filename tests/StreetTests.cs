@@ -1,0 +1,138 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace GTA4Overhaul.Tests
+{
+    // Jobs B1-B24 of JOBS.md: street dealing, police, cars, safehouse and lab.
+    public class StreetTests
+    {
+        // Walks up to the dealer of the Firefly Projects cell and opens his menu.
+        static string AtDealer(Play game, int dx = 2)
+        {
+            game.Do("wait 500", "goto 1100 300 10", "wait 3000");
+            Match m = Regex.Match(game.Do("list"), @"at (\d+) (\d+)  blip Green ""Dealer""");
+            game.Do("goto " + (int.Parse(m.Groups[1].Value) + dx) + " " + m.Groups[2].Value + " 10");
+            return game.Number("\"Dealer\"");
+        }
+
+        [Fact]
+        public void B1_B4_BuyABagAndDrugsFromADealer()
+        {
+            using (var game = new Play())
+            {
+                AtDealer(game);
+                game.Do("money 100", "G");
+                Assert.Contains("Not enough money", game.Pick("bag"));
+                game.Do("money 5000");
+                Assert.Contains("You got a duffel bag", game.Pick("bag"));
+                game.Do("NumPad6");
+                Assert.Matches(@"BUY  Weed \[[+-]\d+% (normal|HIGH|LOW)", game.Screen());
+                Assert.Contains("Bought 2 Weed", game.Pick("BUY  Weed"));
+                Assert.Contains("BAG 2/40", game.Screen());
+                game.Do("G");
+                Assert.Contains("d0=2", game.File("GTA4Overhaul.sav"));
+            }
+        }
+
+        [Fact]
+        public void B2_B3_B14_SellToPedestriansOnFootAndAtTheCarWindow()
+        {
+            using (var game = new Play())
+            {
+                AtDealer(game);
+                game.Do("money 20000", "G"); game.Pick("bag"); game.Do("NumPad9"); game.Pick("BUY  Coke"); game.Do("G");
+                string said = "";
+                for (int i = 0; i < 8 && !said.Contains("Sold 1 Coke"); i++)
+                {
+                    game.Do("goto " + (300 + i * 20) + " 100 10", "spawn ped M_Y_STREET_01", "G");
+                    said += game.Pick("OFFER Coke") + game.Do("NumPad0");
+                }
+                Assert.Contains("Sold 1 Coke", said);
+                game.Do("goto 300 300 10", "spawn car sultan");
+                game.Do("enter " + game.Number("car sultan"), "spawn ped M_Y_STREET_01");
+                Assert.Contains("Someone is coming over", game.Do("G"));
+                game.Do("wait 6000");
+                Assert.Contains("CUSTOMER", game.Screen());
+            }
+        }
+
+        [Fact]
+        public void B5_B6_RobADealerAndPickUpHisDuffel()
+        {
+            using (var game = new Play())
+            {
+                string n = AtDealer(game, 5);
+                Assert.Contains("hands up", game.Do("aim " + n, "wait 1700"));
+                Assert.Contains("hustlers are coming", game.Do("wait 3500"));
+                Match loot = Regex.Match(game.Do("aim", "list"), @"blip White ""Loot[^""]*"" at ([\d.]+), ([\d.]+)");
+                game.Do("goto " + loot.Groups[1].Value + " " + loot.Groups[2].Value + " 10");
+                Match got = Regex.Match(game.Do("wait 1500"), @"Picked up .*\$(\d+)");
+                Assert.InRange(int.Parse(got.Groups[1].Value), 300, 1799);
+            }
+        }
+
+        [Fact]
+        public void B7_BuyAPersonalCarAtAFoundDealership()
+        {
+            using (var game = new Play())
+            {
+                game.Do("wait 500", "goto 1400 300 10", "spawn car admiral", "spawn car oracle", "wait 4000");
+                Assert.Contains("Grotti Showroom", game.File("GTA4Lots3.txt"));
+                Match clerk = Regex.Match(game.Do("list"), @"ped M_M_BUSINESS_0\d  \d+ m  health 100  at (\d+) (\d+)");
+                game.Do("goto " + clerk.Groups[1].Value + " " + clerk.Groups[2].Value + " 10", "G");
+                Assert.Contains("Not enough money.", game.Pick("BUY Feroci"));
+                game.Do("money 20000");
+                Assert.Contains("Enjoy your Feroci", game.Do("NumPad5"));
+                Assert.Contains("car feroci", game.Do("NumPad0", "list"));
+                Assert.Contains("car=feroci", game.File("GTA4Overhaul.sav"));
+            }
+        }
+
+        [Fact]
+        public void B8_B9_B17_FreeMopedBroughtOnRequest_SpareBagAtTheLearnedSafehouse()
+        {
+            using (var game = new Play())
+            {
+                string shown = game.Do("wait 26000");
+                Assert.Contains("Safehouse learned", shown);
+                Assert.Contains("You got a moped", shown);
+                Assert.Contains("\"Spare duffel bag\" at 204.0, 204.0", game.Do("list"));
+                game.Do("goto 600 300 10", "Y");
+                Assert.Contains("waiting at the cyan blip", game.Pick("Bring my vehicle"));
+                Assert.Matches(@"car faggio  \d+ m", game.Do("list"));
+                Assert.Contains("you: $4850", game.Do("list"));
+            }
+        }
+
+        [Fact]
+        public void B13_MaskOnAndOff()
+        {
+            using (var game = new Play())
+            {
+                game.Do("H");
+                Assert.Contains("OUTFIT", game.Screen().ToUpper());
+                Assert.Contains("Mask OFF", game.Do("NumPad0", "H"));
+                Assert.Contains("Mask ON", game.Do("H"));
+            }
+        }
+
+        [Fact]
+        public void B19_B20_B21_B22_LabStashAndLayLow()
+        {
+            using (var game = new Play())
+            {
+                game.Do("wait 500", "goto 300 500 10", "K");
+                Assert.Contains("Not enough money.", game.Pick("Set up a drug lab"));
+                game.Do("NumPad0", "money 30000", "K");
+                Assert.Contains("Drug lab is up", game.Pick("Set up a drug lab"));
+                Assert.Contains("LAB L1: 0/60", game.Screen());
+                game.Do("NumPad0", "goto 180 140 10", "wait 1500", "K");
+                game.Pick("Stash $1000");
+                Assert.Contains("stash=1000", game.File("GTA4Base.sav"));
+                Assert.Contains("you: $21000", game.Do("NumPad0", "list"));
+                game.Do("K"); game.Pick("Lay low 2 hours");
+                Assert.Contains("FROM: SAFEHOUSE", game.Pager());
+            }
+        }
+    }
+}
