@@ -105,6 +105,25 @@ namespace GTA4Overhaul.Tests
         }
 
         [Fact]
+        public void B10_B11_GarageStoresTheCar_SprayGarageResprays()
+        {
+            using (var game = new Play())
+            {
+                game.Do("wait 26000", "Y");
+                Assert.Contains("safe in garage 1", game.Pick("Garage 1 (empty)"));
+                Assert.Contains(";faggio;", game.File("GTA4Garage.txt"));
+                Assert.DoesNotContain("car faggio", game.Do("NumPad0", "list"));
+                game.Do("Y");
+                Assert.Contains("out of garage 1", game.Pick("Garage 1: faggio"));
+                game.Do("NumPad0", "enter " + game.Number("car faggio"), "goto 900 900 10");
+                Assert.Contains("Drive up to a Pay 'n' Spray", game.Do("P"));
+                game.Do("goto 318 200 10");
+                Assert.Contains("Resprayed", game.Do("P"));
+                Assert.Contains("you: $4700", game.Do("list"));
+            }
+        }
+
+        [Fact]
         public void B13_MaskOnAndOff()
         {
             using (var game = new Play())
