@@ -109,7 +109,9 @@ namespace GTA
                 case "goto":
                     {
                         Vector3 to = new Vector3(float.Parse(w[1]), float.Parse(w[2]), w.Length > 3 ? float.Parse(w[3]) : Map.GroundZ);
-                        if (Me.CurrentVehicle != null) Me.CurrentVehicle.Position = to;
+                        Vector3 d = to - Me.Position;
+                        if (d.Length() > 0.1f) Me.Heading = (float)(Math.Atan2(-d.X, d.Y) * 180 / Math.PI + 360) % 360;   // he faces the way he went
+                        if (Me.CurrentVehicle != null) { Me.CurrentVehicle.Position = to; Me.CurrentVehicle.Heading = Me.Heading; }
                         Me.Position = to; Me.goalSpeed = 0;
                         Frame(); Output("[at " + to + " in " + Map.ZoneAt(to).Name + "]"); return;
                     }
@@ -122,7 +124,7 @@ namespace GTA
                 case "list":
                     {
                         listed = Sim.Peds.Where(p => p.alive && p != Me).Cast<Entity>().Concat(Sim.Vehicles.Where(x => x.alive))
-                            .Where(e => e.Position.DistanceTo(Me.Position) < 150f).OrderBy(e => e.Position.DistanceTo(Me.Position)).ToList();
+                            .Where(e => e.Position.DistanceTo(Me.Position) < (Sim.Blips.Any(b => b.Owner == e) ? 1000f : 150f)).OrderBy(e => e.Position.DistanceTo(Me.Position)).ToList();
                         Output("you: $" + Sim.Player.Money + ", wanted " + Sim.Player.WantedLevel + ", health " + Me.Health + ", " + (Me.CurrentVehicle != null ? "in " + Me.CurrentVehicle.Model.Name : "on foot") + " at " + Me.Position + " in " + Map.ZoneAt(Me.Position).Name);
                         for (int i = 0; i < listed.Count; i++)
                         {

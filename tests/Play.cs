@@ -58,6 +58,13 @@ namespace GTA4Overhaul.Tests
         // The last pager message, replayed with the pager key.
         public string Pager() { Do("Delete", "wait 1500"); return Screen(); }
 
+        // Brings the timer field of a script to now: its timed job starts on the next tick.
+        public void Due(string script, string field)
+        {
+            var inside = (Inside)domain.CreateInstanceAndUnwrap(typeof(Inside).Assembly.FullName, typeof(Inside).FullName);
+            inside.Due(Host, script, field);
+        }
+
         public string File(string name) { string p = Path.Combine(Folder, name); return System.IO.File.Exists(p) ? System.IO.File.ReadAllText(p) : null; }
 
         public void Dispose()
