@@ -319,12 +319,17 @@ namespace GTA
     }
 
     // What a frame draws is kept, so the host can print the screen.
+    // A text with a bar of one line's height behind it is the menu's cursor row: it is kept with "> ".
     public class Graphics
     {
         internal readonly List<KeyValuePair<PointF, string>> Texts = new List<KeyValuePair<PointF, string>>();
-        internal int Rectangles;
-        public void DrawText(string text, float x, float y, System.Drawing.Color color, Font font) { Texts.Add(new KeyValuePair<PointF, string>(new PointF(x, y), text)); }
-        public void DrawRectangle(float cx, float cy, float w, float h, System.Drawing.Color color) { Rectangles++; }
+        internal readonly List<RectangleF> Bars = new List<RectangleF>();
+        public void DrawText(string text, float x, float y, System.Drawing.Color color, Font font)
+        {
+            if (font != null && Bars.Any(b => Math.Abs(b.Height - font.Height * 1.3f) < 0.5f && b.Contains(x, y + 1))) text = "> " + text;
+            Texts.Add(new KeyValuePair<PointF, string>(new PointF(x, y), text));
+        }
+        public void DrawRectangle(float cx, float cy, float w, float h, System.Drawing.Color color) { Bars.Add(new RectangleF(cx - w / 2, cy - h / 2, w, h)); }
     }
 
     public class KeyEventArgs : EventArgs

@@ -1,0 +1,137 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace GTA4Overhaul.Tests
+{
+    // Jobs D1-D25 of JOBS.md: crew and turf.
+    public class CrewTests
+    {
+        const string Seen = "GTA4Tutorial.txt";
+        const string Turf = "z=Hove Beach;1;500;1;0;200;200;10;0;0;0;0;0;100\n";
+        const string TwoMen = "m=Ivan;3;1;1;1;0;-1;0;0;L2;0\nm=Boris;3;1;1;1;0;-1;0;0;L2;0\n";
+
+        static Play Owner(string crew = Turf)
+        {
+            var game = new Play(Seen, "seen=1", "GTA4Crew.sav", crew);
+            game.Do("wait 2500", "money 20000");
+            return game;
+        }
+
+        // Shoots every red-blipped rival in reach, a round at a time.
+        static void KillRivals(Play game, int rounds)
+        {
+            for (int i = 0; i < rounds; i++)
+            {
+                Match m = Regex.Match(game.Do("list"), @"(\d+)\. ped \S+ +\d+ m  health [1-9]\d*  at [\d -]+blip Red");
+                if (m.Success) game.Do("shoot " + m.Groups[1].Value, "wait 700"); else game.Do("wait 3000");
+            }
+        }
+
+        [Fact]
+        public void D1_GangWarWonTakesTheTurf()
+        {
+            using (var game = new Play(Seen, "seen=1"))
+            {
+                Assert.Contains("GANG WAR in Hove Beach", game.Do("wait 2500", "J"));
+                game.Do("wait 8000");
+                KillRivals(game, 14);
+                Assert.Contains("z=Hove Beach;", game.File("GTA4Crew.sav"));
+                Assert.Contains("\"Gang leader hiding\"", game.Do("wait 2000", "list"));
+            }
+        }
+
+        [Fact]
+        public void D3_D5_RecruitUpToThreeFollowersThenSendThemHome()
+        {
+            using (var game = Owner())
+            {
+                string said = "";
+                for (int i = 0; i < 12 && !said.Contains("Only 3 gang members can follow you"); i++)
+                {
+                    game.Do("spawn ped M_Y_GRUS_LO_01", "F9");
+                    said += game.Pick("Recruit nearby gang member") + game.Do("wait 300", "NumPad0");
+                }
+                Assert.Equal(3, Regex.Matches(said, "joined your gang as a").Count);
+                Assert.Equal(3, Regex.Matches(game.File("GTA4Crew.sav"), "\nm=|^m=").Count);
+                game.Do("F9");
+                game.Pick("Send ALL bodyguards back");
+                Assert.Contains("Crew 3/8", game.Do("wait 300", "NumPad0", "F9", "screen"));
+            }
+        }
+
+        [Fact]
+        public void D6_ACrewShakedownPaysDirty()
+        {
+            using (var game = Owner(TwoMen + Turf))
+            {
+                game.Do("F9");
+                game.Pick("Shakedown");
+                Match m = Regex.Match(game.Do("NumPad0", "wait 92000"), @"Shakedown (done: \+\$(\d+)|went wrong)");
+                Assert.True(m.Success);
+                if (m.Groups[2].Success) Assert.InRange(int.Parse(m.Groups[2].Value), 400, 900);
+            }
+        }
+
+        [Fact]
+        public void D7_D9_D11_CollectFromTheLeaderUpgradeAndHireAGuard()
+        {
+            using (var game = Owner())
+            {
+                game.Do("J");
+                Assert.Contains("upgraded to level 2", game.Pick("Upgrade to level 2"));
+                game.Do("NumPad0", "J");
+                Assert.Contains("A guard joined the garrison", game.Pick("Hire a guard"));
+                game.Do("NumPad0", "J");
+                Assert.Contains("Face him and press E", game.Pick("Meet your district leader"));
+                Match m = Regex.Match(game.Do("NumPad0", "wait 500", "list"), @"at (\d+) (\d+)  blip Green ""District leader""");
+                int x = int.Parse(m.Groups[1].Value), y = int.Parse(m.Groups[2].Value);
+                game.Do("goto " + x + " " + (y - 12) + " 10", "goto " + x + " " + (y - 3) + " 10");
+                Assert.Contains("hands over $", game.Do("E"));
+                Assert.Contains("z=Hove Beach;2;", game.File("GTA4Crew.sav"));
+            }
+        }
+
+        [Fact]
+        public void D10_ProtectionMoneyFromAStore()
+        {
+            using (var game = Owner())
+            {
+                game.Do("goto 400 110 10", "J");
+                Assert.Contains("Protection money collected: +$", game.Pick("Collect protection"));
+            }
+        }
+
+        [Fact]
+        public void D12_GangStatusOnThePager()
+        {
+            using (var game = Owner())
+            {
+                game.Do("J"); game.Pick("Gang status on the pager");
+                Assert.Contains("FROM: GANGS", game.Do("NumPad0", "wait 100") + game.Pager());
+            }
+        }
+
+        [Fact]
+        public void D20_BackupArrivesByCar()
+        {
+            using (var game = new Play(Seen, "seen=1"))
+            {
+                game.Do("wait 1500", "B"); game.Pick("BODYGUARDS AND CARS");
+                Assert.Contains("Backup is on its way: 2 men", game.Pick("Call backup: 2 men"));
+                Assert.Contains("blip Green \"Your crew\"", game.Do("wait 3000", "list"));
+                Assert.Contains("you: $4300", game.Do("list"));
+            }
+        }
+
+        [Fact]
+        public void D25_GangPanelTogglesWithPageUp()
+        {
+            using (var game = Owner())
+            {
+                Assert.Contains("Gang panel ON", game.Do("PageUp"));
+                Assert.Contains("ZONES: 1 held", game.Screen());
+                Assert.Contains("Gang panel OFF", game.Do("PageUp"));
+            }
+        }
+    }
+}
