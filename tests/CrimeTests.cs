@@ -1,0 +1,166 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace GTA4Overhaul.Tests
+{
+    // Jobs E1-E19 of JOBS.md: gang services, hitman, heists, raids, the chief, moles, races.
+    public class CrimeTests
+    {
+        const string Seen = "GTA4Tutorial.txt";
+
+        // Takes a hit contract and walks to where the target shows up; gives his list number.
+        static string AtTarget(Play game)
+        {
+            Match m = Regex.Match(game.Do("F11", "wait 1000", "list"), @"blip Red ""Contract area"" at ([\d.-]+), ([\d.-]+)");
+            game.Do("goto " + m.Groups[1].Value + " " + m.Groups[2].Value + " 10", "wait 3000");
+            return game.Number("\"Target\"");
+        }
+
+        [Fact]
+        public void E9_AHitContractPaysOnceTheAreaIsLeftClean()
+        {
+            using (var game = new Play(Seen, "seen=1"))
+            {
+                game.Do("wait 1000");
+                string n = AtTarget(game);
+                game.Do("shoot " + n);
+                string paid = game.Do("goto 900 300 10", "wait 12000");
+                Assert.Matches(@"Contract complete: \+\$\d+", paid);
+                Assert.NotNull(game.File("GTA4Hitman.sav"));
+            }
+        }
+
+        [Fact]
+        public void E1_E3_SniperOnTheHitTargetIsAnOrderThatLands()
+        {
+            using (var game = new Play(Seen, "seen=1"))
+            {
+                game.Do("wait 1000", "money 20000");
+                string n = AtTarget(game);
+                game.Do("B"); game.Pick("SNIPER");
+                game.Pick("Sniper on your hit target");
+                string pager = game.Do("NumPad0", "wait 100") + game.Pager();
+                Assert.Contains("ORDER GIVEN", pager);
+                Assert.Contains("GTA4GangServices.log", string.Join(" ", System.IO.Directory.GetFiles(game.Folder)));
+                Assert.Contains("The sniper took", game.Do("wait 30000"));
+            }
+        }
+
+        [Fact]
+        public void E4_E5_SniperCoverAndButchersAreBought()
+        {
+            using (var game = new Play(Seen, "seen=1"))
+            {
+                game.Do("wait 1000", "money 3000", "B"); game.Pick("SNIPER");
+                Assert.DoesNotContain("ORDER GIVEN", game.Pick("Sniper COVER"));
+                game.Do("NumPad0", "money 20000", "B"); game.Pick("SNIPER");
+                game.Pick("Sniper COVER");
+                game.Do("NumPad0", "B"); game.Pick("BUTCHERS");
+                game.Pick("Call the BUTCHERS");
+                Assert.Contains("you: $14500", game.Do("NumPad0", "wait 4000", "list"));
+            }
+        }
+
+        [Fact]
+        public void E6_TheGangTaxiComes()
+        {
+            using (var game = new Play(Seen, "seen=1"))
+            {
+                game.Do("wait 1000", "B"); game.Pick("TAXI");
+                game.Pick("Call a GANG TAXI");
+                Assert.Contains("\"Gang taxi\"", game.Do("NumPad0", "wait 3000", "list"));
+            }
+        }
+
+        [Fact]
+        public void E10_AStreetHoldUpPays()
+        {
+            using (var game = new Play(Seen, "seen=1"))
+            {
+                game.Do("wait 1000", "spawn ped M_Y_STREET_01");
+                string said = game.Do("aim " + game.Number("health 100"), "wait 4000");
+                Assert.Contains("Hands up!", said);
+                int got = int.Parse(Regex.Match(said, @"They hand over \$(\d+)").Groups[1].Value);
+                Assert.InRange(got, 40, 359);
+            }
+        }
+
+        [Fact]
+        public void E11_E13_RobAStoreThenWashTheTakeAtTheContact()
+        {
+            using (var game = new Play(Seen, "seen=1", "GTA4Heists.sav", "rep=5\n"))
+            {
+                game.Do("wait 1000", "F6");
+                Assert.Contains("Head to Burger Shot", game.Pick("Burger Shot"));
+                game.Do("wait 1000", "goto 400 100 10", "wait 2000");
+                string take = game.Do("aim " + game.Number("health 100"), "wait 12500", "aim");
+                int got = int.Parse(Regex.Match(take, @"Got \$(\d+) in cash").Groups[1].Value);
+                Assert.InRange(got, 2000, 5000);
+                Match drop = Regex.Match(game.Do("list"), @"blip Green ""Drop-off"" at ([\d.-]+), ([\d.-]+)");
+                game.Do("goto " + drop.Groups[1].Value + " " + drop.Groups[2].Value + " 10", "wait 2000");
+                game.Do("U", "wait 1500");
+                Assert.Contains("FROM: HEIST", game.Pager());
+                Assert.Contains("rep=", game.File("GTA4Heists.sav"));
+            }
+        }
+
+        [Fact]
+        public void E12_E14_ArmoredTransportNeedsRepAndCanBeAborted()
+        {
+            using (var low = new Play(Seen, "seen=1"))
+            {
+                low.Do("wait 1000", "F6");
+                Assert.Contains("rep", low.Pick("T3 Armored transport").ToLower());
+            }
+            using (var game = new Play(Seen, "seen=1", "GTA4Heists.sav", "rep=6\n"))
+            {
+                game.Do("wait 1000", "F6"); game.Pick("T3 Armored transport");
+                game.Do("wait 1000", "F6");
+                Assert.Contains("Heist aborted (heist reputation -2)", game.Pick("Abort current heist"));
+            }
+        }
+
+        [Fact]
+        public void E17_TheChiefIsMetAndBribed()
+        {
+            using (var game = new Play(Seen, "seen=1"))
+            {
+                game.Do("wait 600");
+                for (int i = 0; i < 3; i++)
+                {
+                    game.Do("spawn ped M_Y_STREET_01");
+                    game.Do("shoot " + game.Number("health 100"));
+                }
+                game.Do("money 20000", "wait 1000", "F10"); game.Pick("Police chief: meet him");
+                Match m = Regex.Match(game.Do("wait 1000", "list"), @"""Police chief - meeting"" at ([\d.-]+), ([\d.-]+)");
+                game.Do("goto " + m.Groups[1].Value + " " + m.Groups[2].Value + " 10", "wait 4000");
+                Assert.Contains("\"Police chief\"", game.Do("list"));
+                game.Do("F10");
+                Assert.Contains("bribed the chief", game.Pick("BRIBE the police chief now"));
+                Assert.Matches("FROM: (CHIEF|TASK FORCE)", game.Do("NumPad0", "wait 1500") + game.Pager());
+            }
+        }
+
+        [Fact]
+        public void E19_AStreetRaceAgainstTheDriverBeside()
+        {
+            using (var game = new Play(Seen, "seen=1"))
+            {
+                game.Do("wait 4000", "spawn car sultan");
+                game.Do("enter " + game.Number("car sultan"));
+                // a passing car with its driver in it
+                string near = "";
+                Match car = Match.Empty;
+                for (int i = 0; i < 6 && !car.Success; i++)
+                {
+                    near = game.Do("wait 2000", "list");
+                    car = Regex.Match(near, @"ped \S+ +\d+ m  health 100  at (\d+) (\d+)\n\d+\. car \S+ +\d+ m  health 1000  at \1 \2");
+                }
+                Assert.True(car.Success, near);
+                game.Do("goto " + car.Groups[1].Value + " " + (int.Parse(car.Groups[2].Value) + 5) + " 10", "F12");
+                string said = game.Pick("Bet $500") + game.Do("wait 4000", "list");
+                Assert.Matches("refuse|Race finish", said);
+            }
+        }
+    }
+}
