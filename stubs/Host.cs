@@ -147,6 +147,8 @@ namespace GTA
                     if (item is Ped target)
                     {
                         Weapon wp = Me.Weapons.CurrentType;
+                        if (Me.Weapons.Current.Ammo > 0) Me.Weapons.Current.Ammo--;
+                        Sim.ShotAt = Environment.TickCount;
                         target.Hurt(Me, wp, 1000); Frame(); Output("[" + target.Model.Name + " is dead]");
                     }
                     return;

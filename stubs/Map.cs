@@ -41,6 +41,7 @@ namespace GTA
             Tuple.Create(BlipIcon.Service_Spray, 320f, 200f, "Pay 'n' Spray"),
             Tuple.Create(BlipIcon.Building_PoliceStation, 450f, 450f, "Police station"),
             Tuple.Create(BlipIcon.Store_Ammunation, 250f, 350f, "Gun shop"),
+            Tuple.Create(BlipIcon.Weapon_GunCrazy, 520f, 150f, "Underground gun shop"),
             Tuple.Create(BlipIcon.Shops_CarWash, 700f, 150f, "Car wash"),
             Tuple.Create(BlipIcon.Building_StripClub, 800f, 800f, "Strip club"),
             Tuple.Create(BlipIcon.Food_BurgerShot, 400f, 100f, "Burger bar"),

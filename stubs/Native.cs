@@ -59,6 +59,7 @@ namespace GTA.Native
                 case "HAS_CHAR_BEEN_DAMAGED_BY_CHAR": return P(a[0]).damagedBy.Contains(P(a[1]).Handle);
                 case "HAS_CHAR_SPOTTED_CHAR": return P(a[0]).Position.DistanceTo(P(a[1]).Position) < 40f;
                 case "GET_CHAR_MODEL": return P(a[0]).Model.Hash;
+                case "IS_CHAR_SHOOTING": return P(a[0]) == Sim.Player.Character && Environment.TickCount - Sim.ShotAt < 300;
                 case "GET_CHAR_DRAWABLE_VARIATION": return Clothes(P(a[0]), a[1].Int)[0];
                 case "GET_CHAR_TEXTURE_VARIATION": return Clothes(P(a[0]), a[1].Int)[1];
                 case "SET_CHAR_COMPONENT_VARIATION": { int[] c = Clothes(P(a[0]), a[1].Int); c[0] = a[2].Int; c[1] = a[3].Int; return null; }

@@ -17,7 +17,7 @@ namespace GTA
         public static readonly List<string> Natives = new List<string>();
         internal static readonly Dictionary<int, string> ModelNames = new Dictionary<int, string>();
         public static readonly Random Rng = new Random();
-        internal static int NextHandle;
+        internal static int NextHandle, ShotAt = -100000;
         public static double GameMinutes = 9 * 60;
         public static float TimeScale = 1f;
         public static Action<string> Said = s => { };

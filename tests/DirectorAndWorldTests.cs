@@ -135,7 +135,7 @@ namespace GTA4Overhaul.Tests
         {
             using (var game = new Play())
             {
-                Assert.Contains("Map dump written: 9 blips", game.Do("Home"));
+                Assert.Contains("Map dump written: 10 blips", game.Do("Home"));
                 Assert.Contains("Service_Spray;320;200;10;0;Hove Beach;Broker/Dukes", game.File("GTA4MapDump.txt"));
                 Assert.Contains("Survey recording ON", game.Do("End"));
                 game.Do("goto 200 300 10", "wait 2100", "goto 300 700 10", "wait 2100");
