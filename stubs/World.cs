@@ -326,7 +326,7 @@ namespace GTA
         internal readonly List<RectangleF> Bars = new List<RectangleF>();
         public void DrawText(string text, float x, float y, System.Drawing.Color color, Font font)
         {
-            if (font != null && Bars.Any(b => Math.Abs(b.Height - font.Height * 1.3f) < 0.5f && b.Contains(x, y + 1))) text = "> " + text;
+            if (font != null && !text.StartsWith("> ") && Bars.Any(b => Math.Abs(b.Height - font.Height * 1.3f) < 0.5f && b.Contains(x, y + 1))) text = "> " + text;
             Texts.Add(new KeyValuePair<PointF, string>(new PointF(x, y), text));
         }
         public void DrawRectangle(float cx, float cy, float w, float h, System.Drawing.Color color) { Bars.Add(new RectangleF(cx - w / 2, cy - h / 2, w, h)); }

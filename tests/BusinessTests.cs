@@ -114,7 +114,10 @@ namespace GTA4Overhaul.Tests
                 Match m = Regex.Match(shown, @"blip Yellow ""Big deal"" at (-?\d+)\.0, (-?\d+)\.0, [\d.]+ \(route\)");
                 Assert.True(m.Success, shown);
                 int x = int.Parse(m.Groups[1].Value), y = int.Parse(m.Groups[2].Value);
-                game.Do("goto " + x + " " + (y - 30) + " 10", "wait 3000", "goto " + x + " " + (y - 3) + " 10", "E");
+                game.Do("goto " + x + " " + (y - 30) + " 10", "wait 3000");
+                Match boss = Regex.Match(game.Do("list"), @"at (-?\d+) (-?\d+)  blip Yellow ""Their boss""");
+                int bx = int.Parse(boss.Groups[1].Value), by = int.Parse(boss.Groups[2].Value);
+                game.Do("goto " + bx + " " + (by - 10) + " 10", "goto " + bx + " " + (by - 3) + " 10", "E");
                 Assert.Contains("Hand over the goods and take the money", game.Screen());
             }
         }
@@ -122,13 +125,18 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void C11_WithABagTheRunIsADrugPickUp()
         {
-            using (var game = new Play(Calm, NoGrace, "GTA4Tutorial.txt", "seen=1", "GTA4Overhaul.sav", "bag=1\n"))
-            {
-                game.Do("wait 600");
-                game.Due("DeadDrops", "nextOffer");
-                game.Do("wait 1500");
-                Assert.Contains("FROM: PICKUP", game.Pager());
-            }
+            // With a bag 45% of the offers are pick-ups; a new game is a new roll.
+            string pager = "";
+            for (int i = 0; i < 10 && !pager.Contains("FROM: PICKUP"); i++)
+                using (var game = new Play(Calm, NoGrace, "GTA4Tutorial.txt", "seen=1", "GTA4Overhaul.sav", "bag=1\n"))
+                {
+                    game.Do("wait 600");
+                    game.Due("DeadDrops", "nextOffer");
+                    game.Do("wait 1500");
+                    pager = game.Pager();
+                    Assert.Matches("FROM: (PICKUP|DROP)", pager);
+                }
+            Assert.Contains("FROM: PICKUP", pager);
         }
 
         [Fact]

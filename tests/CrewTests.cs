@@ -133,5 +133,55 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("Gang panel OFF", game.Do("PageUp"));
             }
         }
+
+        const string NoGrace = "[Tuning]\nGraceMinutes=0\n";
+
+        [Fact]
+        public void D8_TheBagmanCollectsAllTurfs()
+        {
+            using (var game = Owner(TwoMen + Turf))
+            {
+                game.Do("F9");
+                game.Pick("Send the BAGMAN");
+                Assert.Contains("IS OUT COLLECTING $502", game.Do("NumPad0", "wait 1000") + game.Pager().Replace("\n", " "));
+            }
+        }
+
+        [Fact]
+        public void D13_ARivalGangAttacksYourTurf()
+        {
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", NoGrace, "GTA4Crew.sav", Turf))
+            {
+                game.Do("wait 2500");
+                game.Due("CrewTurf", "nextRival");
+                game.Do("wait 1500");
+                Assert.Contains("UNDER ATTACK", game.Pager());
+            }
+        }
+
+        [Fact]
+        public void D21_AFriendlyGangSendsBackupOnlyWithFavour()
+        {
+            using (var game = new Play(Seen, "seen=1", "GTA4Rep.txt", "fav0=80\n"))
+            {
+                game.Do("wait 1500", "money 20000", "B");
+                game.Pick("FRIEND");
+                Assert.Contains("Irish Mob", game.Pick("Ask the Irish Mob for backup"));
+            }
+        }
+
+        [Fact]
+        public void D23_MemberPageBuysAWeapon()
+        {
+            using (var game = Owner(TwoMen + Turf))
+            {
+                game.Do("F9");
+                game.Pick("Ivan");
+                Assert.Contains("Let him go", game.Screen());
+                game.Pick("Weapon: ");
+                Assert.Contains("you: $", game.Do("NumPad0", "list"));
+                Assert.DoesNotContain("you: $20000", game.Do("list"));
+            }
+        }
     }
 }

@@ -162,5 +162,53 @@ namespace GTA4Overhaul.Tests
                 Assert.Matches("refuse|Race finish", said);
             }
         }
+
+        const string Turf = "z=Hove Beach;1;500;1;0;200;200;10;0;0;0;0;0;100\n";
+        const string TwoMen = "m=Ivan;3;1;1;1;0;-1;0;0;L2;0\nm=Boris;3;1;1;1;0;-1;0;0;L2;0\n";
+        const string NoGrace = "[Tuning]\nGraceMinutes=0\n";
+
+        [Fact]
+        public void E15_E16_AHotZoneIsRaidedAndYourMenCanBeWarned()
+        {
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", NoGrace, "GTA4Crew.sav", Turf,
+                "GTA4Heat.txt", "h=hove beach;70;200;200;10;Hove Beach;1\n"))
+            {
+                game.Do("wait 3000");
+                Assert.Contains("RAID ON HOVE BEACH", game.Screen());
+                Assert.Contains("FROM: INFORMANT", game.Pager());
+                game.Do("money 20000", "F10");
+                Assert.Contains("YOU", game.Pick("Warn") + game.Do("NumPad0", "wait 100") + game.Pager());
+                game.Due("PoliceRaids", "pendingAt");
+                game.Do("wait 3000");
+                Assert.Contains("\"Raid leader\"", game.Do("list"));
+                Assert.Contains("LEADER ALIVE", game.Screen());
+                Assert.Contains("h=hove beach;28", game.File("GTA4Heat.txt"));
+            }
+        }
+
+        [Fact]
+        public void E7_E8_CrewHeistAndDistributionAreOrdered()
+        {
+            using (var game = new Play(Seen, "seen=1", "GTA4Crew.sav", TwoMen + Turf))
+            {
+                game.Do("wait 2500", "F9");
+                game.Pick("T1 Street hold-ups");
+                Assert.Contains("ORDER GIVEN", game.Do("NumPad0", "wait 100") + game.Pager());
+                game.Do("goto 900 300 10", "wait 2500", "F9");
+                game.Pick("DISTRIBUTE drugs in");
+                Assert.Contains("ORDER GIVEN", game.Do("NumPad0", "wait 100") + game.Pager());
+            }
+        }
+
+        [Fact]
+        public void E18_IntelMarksMolesInAHotDistrict()
+        {
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", NoGrace,
+                "GTA4Heat.txt", "h=hove beach;40;200;200;10;Hove Beach;1\n"))
+            {
+                game.Do("wait 6000", "F10");
+                Assert.Matches(@"Intel: \d+ cop\(s\) within 300 m are marked for a minute; [1-9]\d* informant", game.Pick("Buy police intel"));
+            }
+        }
     }
 }

@@ -196,13 +196,12 @@ namespace GTA4Overhaul.Tests
                 string area = game.Do("F11", "wait 1000", "list");
                 Match m = Regex.Match(area, @"blip Red ""Contract area"" at ([\d.-]+), ([\d.-]+)");
                 game.Do("goto " + m.Groups[1].Value + " " + m.Groups[2].Value + " 10", "wait 3000");
-                string near = game.Do("list");
-                string n = Regex.Match(near, @"(\d+)\. ped \S+ +\d+ m +health 100 +blip Red ""Target""").Groups[1].Value;
+                string n = game.Number("\"Target\"");
                 game.Do("aim " + n, "wait 1600");
                 Assert.Contains("E - EXECUTE him", game.Screen());
                 Assert.Contains("Executed.", game.Do("E"));
                 game.Do("wait 2600");
-                Assert.Matches(n + @"\. ped \S+ +\d+ m +health 0", game.Do("list"));
+                Assert.Matches(@"ped \S+ +\d+ m  health 0  at [\d -]+blip Red ""Target""", game.Do("list"));
             }
         }
     }
