@@ -28,7 +28,7 @@ namespace GTA4Overhaul.Tests
         }
 
         [Fact]
-        public void D1_GangWarWonTakesTheTurf()
+        public void D1_D2_GangWarWonTakesTheTurfAndTheLeaderIsRecruited()
         {
             using (var game = new Play(Seen, "seen=1"))
             {
@@ -36,7 +36,24 @@ namespace GTA4Overhaul.Tests
                 game.Do("wait 8000");
                 KillRivals(game, 14);
                 Assert.Contains("z=Hove Beach;", game.File("GTA4Crew.sav"));
-                Assert.Contains("\"Gang leader hiding\"", game.Do("wait 2000", "list"));
+                Match hide = Regex.Match(game.Do("wait 2000", "list"), @"""Gang leader hiding"" at ([\d.-]+), ([\d.-]+)");
+                game.Do("goto " + hide.Groups[1].Value + " " + hide.Groups[2].Value + " 10", "wait 2000");
+                // D2: the fled leader, faced at his hideout, is recruited with E
+                Match leader = Regex.Match(game.Do("list"), @"at (-?\d+) (-?\d+)  blip Yellow ""Gang leader""");
+                int x = int.Parse(leader.Groups[1].Value), y = int.Parse(leader.Groups[2].Value);
+                game.Do("goto " + x + " " + (y - 12) + " 10", "goto " + x + " " + (y - 2) + " 10", "E", "wait 1000");
+                Assert.Contains("THE LEADER WORKS FOR YOU", game.Pager());
+            }
+        }
+
+        [Fact]
+        public void D4_ABodyguardIsSummonedByPhone()
+        {
+            using (var game = Owner(TwoMen + Turf))
+            {
+                game.Do("F10");
+                Assert.Contains("on the way by car", game.Pick("Summon 1 bodyguard"));
+                Assert.Contains("blip Green \"Your crew\"", game.Do("NumPad0", "wait 3000", "list"));
             }
         }
 

@@ -204,5 +204,16 @@ namespace GTA4Overhaul.Tests
                 Assert.Matches(@"ped \S+ +\d+ m  health 0  at [\d -]+blip Red ""Target""", game.Do("list"));
             }
         }
+
+        [Fact]
+        public void A18_BountyHittersComeAfterFourStarsAreLost()
+        {
+            using (var game = new Play("GTA4Tutorial.txt", "seen=1"))
+            {
+                game.Do("wait 1000", "wanted 4", "wait 1500", "wanted 0", "wait 1500");
+                game.Due("Extras", "strikeAt");
+                Assert.Contains("Someone put a bounty on you", game.Do("wait 1500"));
+            }
+        }
     }
 }

@@ -153,5 +153,19 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("FROM: SAFEHOUSE", game.Pager());
             }
         }
+
+        [Fact]
+        public void B23_B24_CrewFetchesLabDrugs_MarkASafehouse()
+        {
+            using (var game = new Play("GTA4Tutorial.txt", "seen=1", "GTA4Base.sav", "lab=300;500;10;1;0;8,0,0,0,0,0\n",
+                "GTA4Crew.sav", "m=Ivan;3;1;1;1;0;-1;0;0;L2;0\n"))
+            {
+                game.Do("wait 1500", "goto 300 490 10", "K");
+                Assert.Contains("He is back in about 61 seconds", game.Pick("SEND MY CREW to fetch"));
+                game.Do("NumPad0", "goto 700 500 10", "K");
+                Assert.Contains("Marked as a safehouse", game.Pick("Mark THIS place as a safehouse"));
+                Assert.Contains("700.0;500.0", game.File("GTA4Safehouses.txt"));
+            }
+        }
     }
 }
