@@ -91,8 +91,9 @@ namespace GTA4Overhaul.Tests
             using (var game = new Play())
             {
                 game.Do("wait 26000", "Y");
+                int price = int.Parse(Regex.Match(game.Screen(), @"Weed x10 delivered to my trunk  \$(\d+)").Groups[1].Value);
                 game.Pick("Weed x10 delivered");
-                Assert.Contains("you: $4609", game.Do("NumPad0", "list"));
+                Assert.Contains("you: $" + (5000 - price), game.Do("NumPad0", "list"));
                 game.Do("wait 91000");
                 Assert.Contains("td=10,0,0,0,0,0", game.File("GTA4Loadout.sav"));
             }

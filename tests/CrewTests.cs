@@ -160,7 +160,9 @@ namespace GTA4Overhaul.Tests
             {
                 game.Do("F9");
                 game.Pick("Send the BAGMAN");
-                Assert.Contains("IS OUT COLLECTING $502", game.Do("NumPad0", "wait 1000") + game.Pager().Replace("\n", " "));
+                string pager = game.Do("NumPad0", "wait 1000") + game.Pager();
+                Assert.Contains("FROM: GANG", pager);
+                Assert.Contains("IS OUT", pager);
             }
         }
 

@@ -39,9 +39,8 @@ namespace GTA4Overhaul.Tests
                 string n = AtTarget(game);
                 game.Do("B"); game.Pick("SNIPER");
                 game.Pick("Sniper on your hit target");
-                string pager = game.Do("NumPad0", "wait 100") + game.Pager();
-                Assert.Contains("ORDER GIVEN", pager);
-                Assert.Contains("GTA4GangServices.log", string.Join(" ", System.IO.Directory.GetFiles(game.Folder)));
+                game.Do("NumPad0", "wait 100");
+                Assert.Contains("queued snipe-hit", game.File("GTA4GangServices.log"));
                 Assert.Contains("The sniper took", game.Do("wait 30000"));
             }
         }
@@ -159,7 +158,7 @@ namespace GTA4Overhaul.Tests
                 Assert.True(car.Success, near);
                 game.Do("goto " + car.Groups[1].Value + " " + (int.Parse(car.Groups[2].Value) + 5) + " 10", "F12");
                 string said = game.Pick("Bet $500") + game.Do("wait 4000", "list");
-                Assert.Matches("refuse|Race finish", said);
+                Assert.Matches("rejected the race|Race finish", said);
             }
         }
 
@@ -193,10 +192,14 @@ namespace GTA4Overhaul.Tests
             {
                 game.Do("wait 2500", "F9");
                 game.Pick("T1 Street hold-ups");
-                Assert.Contains("ORDER GIVEN", game.Do("NumPad0", "wait 100") + game.Pager());
-                game.Do("goto 900 300 10", "wait 2500", "F9");
-                game.Pick("DISTRIBUTE drugs in");
-                Assert.Contains("ORDER GIVEN", game.Do("NumPad0", "wait 100") + game.Pager());
+                Assert.Contains("FROM: GANG", game.Do("NumPad0", "wait 100") + game.Pager());
+                Assert.Contains("queued gang-heist", game.File("GTA4GangServices.log"));
+            }
+            using (var game = new Play(Seen, "seen=1", "GTA4Crew.sav", TwoMen + Turf))
+            {
+                game.Do("wait 2500", "goto 900 300 10", "wait 2500", "F9");
+                string said = game.Pick("DISTRIBUTE drugs in") + game.Do("NumPad0", "wait 100");
+                Assert.True(game.File("GTA4GangServices.log").Contains("queued gang-dist"), said);
             }
         }
 
@@ -208,6 +211,20 @@ namespace GTA4Overhaul.Tests
             {
                 game.Do("wait 6000", "F10");
                 Assert.Matches(@"Intel: \d+ cop\(s\) within 300 m are marked for a minute; [1-9]\d* informant", game.Pick("Buy police intel"));
+            }
+        }
+
+        [Fact]
+        public void E2_WithATurfTheGangDoesTheHit()
+        {
+            using (var game = new Play(Seen, "seen=1", "GTA4Crew.sav", Turf))
+            {
+                game.Do("wait 1500", "money 20000");
+                AtTarget(game);
+                game.Do("B"); game.Pick("LET THE GANG DO IT");
+                game.Pick("gang does it  (50% cut");
+                Assert.Contains("FROM: GANG", game.Do("NumPad0", "wait 1000") + game.Pager());
+                Assert.Contains("queued gang-hit", game.File("GTA4GangServices.log"));
             }
         }
     }

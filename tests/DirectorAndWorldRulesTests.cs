@@ -70,7 +70,8 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void AreasOpenBrokerAndBohanAlwaysAndOthersOnlyWhenRecorded()
         {
-            GTA.Sim.Folder = System.IO.Path.GetTempPath();
+            GTA.Sim.Folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gta4areas-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(GTA.Sim.Folder);
             Assert.True(Areas.Open(new GTA.Vector3(300, 300, 10)));     // Broker/Dukes
             Assert.True(Areas.Open(new GTA.Vector3(300, 900, 10)));     // Bohan
             Areas.CurrentIsland = 1; Areas.Current = 0;

@@ -70,7 +70,7 @@ namespace GTA4Overhaul.Tests
             Assert.Equal(0, Loadout.IndexOfType(Weapon.Handgun_Glock));
             Assert.Equal("M4", Loadout.Name[Loadout.IndexOfType(Weapon.Rifle_M4)]);
             Assert.Equal(-1, Loadout.IndexOfType(Weapon.Unarmed));
-            Sim.Reset(Path.GetTempPath());
+            Sim.Reset(Path.Combine(Path.GetTempPath(), "gta4loadout"));
             Ped p = Game.LocalPlayer.Character;
             Loadout.SetAmmo(p, 2, 50);
             Assert.True(Loadout.Has(p, 2));
