@@ -119,7 +119,7 @@ namespace GTA4Overhaul.Tests
                 Match boss = Regex.Match(game.Do("list"), @"at (-?\d+) (-?\d+)  blip Yellow ""Their boss""");
                 int bx = int.Parse(boss.Groups[1].Value), by = int.Parse(boss.Groups[2].Value);
                 game.Do("goto " + bx + " " + (by - 10) + " 10", "goto " + bx + " " + (by - 3) + " 10", "E");
-                Assert.Contains("Hand over the goods and take the money", game.Screen());
+                Assert.Matches(@"Hand over the goods and take the money \(honest\)|Pay and take the goods \(honest\)", game.Screen());
             }
         }
 

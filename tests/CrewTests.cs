@@ -167,7 +167,7 @@ namespace GTA4Overhaul.Tests
         }
 
         [Fact]
-        public void D13_ARivalGangAttacksYourTurf()
+        public void D13_D14_ARivalGangAttacksYourTurfAndDefendersAreBought()
         {
             using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", NoGrace, "GTA4Crew.sav", Turf))
             {
@@ -175,6 +175,23 @@ namespace GTA4Overhaul.Tests
                 game.Due("CrewTurf", "nextRival");
                 game.Do("wait 1500");
                 Assert.Contains("UNDER ATTACK", game.Pager());
+                // D14: defenders bought from the gang
+                game.Do("money 20000", "B"); game.Pick("DEFEND");
+                game.Pick("Send 2 men to defend it");
+                Assert.Contains("you: $19500", game.Do("NumPad0", "wait 500", "list"));
+            }
+        }
+
+        [Fact]
+        public void D14_IdleCrewIsSentToDefend()
+        {
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", NoGrace, "GTA4Crew.sav", TwoMen + Turf))
+            {
+                game.Do("wait 2500");
+                game.Due("CrewTurf", "nextRival");
+                game.Do("wait 1500", "F9");
+                game.Pick("DEFEND: send my idle crew");
+                Assert.DoesNotContain("DEFEND: send my idle crew", game.Do("NumPad0", "wait 500", "F9") + game.Screen());
             }
         }
 

@@ -147,18 +147,21 @@ namespace GTA4Overhaul.Tests
             {
                 game.Do("wait 4000", "spawn car sultan");
                 game.Do("enter " + game.Number("car sultan"));
-                // a passing car with its driver in it
-                string near = "";
-                Match car = Match.Empty;
-                for (int i = 0; i < 6 && !car.Success; i++)
+                string said = "";
+                // 40% of drivers refuse; the next passing car is asked then
+                for (int i = 0; i < 12 && !said.Contains("The driver accepted!"); i++)
                 {
-                    near = game.Do("wait 2000", "list");
-                    car = Regex.Match(near, @"ped \S+ +\d+ m  health 100  at (\d+) (\d+)\n\d+\. car \S+ +\d+ m  health 1000  at \1 \2");
+                    Match car = Regex.Match(game.Do("wait 2000", "list"), @"ped \S+ +\d+ m  health 100  at (\d+) (\d+)\n\d+\. car \S+ +\d+ m  health 1000  at \1 \2");
+                    if (!car.Success) continue;
+                    game.Do("goto " + car.Groups[1].Value + " " + (int.Parse(car.Groups[2].Value) + 5) + " 10", "F12");
+                    said = game.Pick("Bet $500");
+                    Assert.Matches("rejected the race|accepted", said);
                 }
-                Assert.True(car.Success, near);
-                game.Do("goto " + car.Groups[1].Value + " " + (int.Parse(car.Groups[2].Value) + 5) + " 10", "F12");
-                string said = game.Pick("Bet $500") + game.Do("wait 4000", "list");
-                Assert.Matches("rejected the race|Race finish", said);
+                string countdown = "";
+                for (int i = 0; i < 30 && !countdown.Contains("GO!"); i++) countdown += game.Do("wait 500");
+                Match finish = Regex.Match(game.Do("list"), @"blip Blue ""Race finish"" at ([\d.-]+), ([\d.-]+)");
+                Assert.Contains("You won the race! +$1000", game.Do("goto " + finish.Groups[1].Value + " " + finish.Groups[2].Value + " 10", "wait 1000"));
+                Assert.Contains("you: $5500", game.Do("list"));
             }
         }
 
@@ -176,7 +179,9 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("RAID ON HOVE BEACH", game.Screen());
                 Assert.Contains("FROM: INFORMANT", game.Pager());
                 game.Do("money 20000", "F10");
-                Assert.Contains("YOU", game.Pick("Warn") + game.Do("NumPad0", "wait 100") + game.Pager());
+                game.Pick("Warn");
+                Assert.Contains("YOU CALLED YOUR MEN", game.Do("NumPad0", "wait 500") + game.Pager());
+                Assert.Contains("you: $19400", game.Do("list"));
                 game.Due("PoliceRaids", "pendingAt");
                 game.Do("wait 3000");
                 Assert.Contains("\"Raid leader\"", game.Do("list"));
