@@ -9,7 +9,7 @@ namespace GTA4Overhaul.Tests
         const string Seen = "GTA4Tutorial.txt";
 
         [Fact]
-        public void F1_F3_F5_BuyAndFitASilencerThenLineItUp()
+        public void F1_F2_F3_F5_BuyAndFitASilencerThenLineItUp()
         {
             using (var game = new Play(Seen, "seen=1"))
             {
@@ -20,10 +20,12 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("Bought a silencer for pistols", game.Pick("Silencer for pistols"));
                 Assert.Contains("Silencer fitted", game.Do("NumPad0", "L"));
                 Assert.Contains("SILENCER", game.Do("wait 300") + game.Screen());
+                Assert.NotEqual("", game.OnPlayer());             // F2: the silencer prop is on the gun
                 Assert.Contains("fit=7", game.File("GTA4Silencers.txt"));
                 game.Do("F8");
                 Assert.Contains("SILENCER FIT - pistol", game.Screen());
                 Assert.Contains("taken off", game.Do("NumPad0", "L"));
+                Assert.Equal("", game.Do("wait 300") + game.OnPlayer());
             }
         }
 

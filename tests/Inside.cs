@@ -15,5 +15,12 @@ namespace GTA4Overhaul.Tests
             FieldInfo f = s.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             f.SetValue(s, Environment.TickCount);
         }
+
+        // Models of the live objects held on the player's ped.
+        public string OnPlayer()
+        {
+            FieldInfo held = typeof(GTA.Object).GetField("attachedTo", BindingFlags.Instance | BindingFlags.NonPublic);
+            return string.Join(",", Sim.Objects.Where(o => o.Exists() && Equals(held.GetValue(o), Sim.Player.Character)).Select(o => o.Model.Name));
+        }
     }
 }

@@ -65,6 +65,12 @@ namespace GTA4Overhaul.Tests
             inside.Due(Host, script, field);
         }
 
+        // The models of the props on the player's ped.
+        public string OnPlayer()
+        {
+            return ((Inside)domain.CreateInstanceAndUnwrap(typeof(Inside).Assembly.FullName, typeof(Inside).FullName)).OnPlayer();
+        }
+
         public string File(string name) { string p = Path.Combine(Folder, name); return System.IO.File.Exists(p) ? System.IO.File.ReadAllText(p) : null; }
 
         public void Dispose()
