@@ -227,7 +227,7 @@ namespace GTA4Overhaul.Tests
                 game.Do("wait 1500", "money 20000");
                 AtTarget(game);
                 game.Do("B"); game.Pick("LET THE GANG DO IT");
-                game.Pick("gang does it  (50% cut");
+                game.Pick("): gang does it");
                 Assert.Contains("FROM: GANG", game.Do("NumPad0", "wait 1000") + game.Pager());
                 Assert.Contains("queued gang-hit", game.File("GTA4GangServices.log"));
             }
