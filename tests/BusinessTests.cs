@@ -7,7 +7,6 @@ namespace GTA4Overhaul.Tests
     public class BusinessTests
     {
         const string Calm = "GTA4Settings.ini";
-        const string NoGrace = "[Tuning]\nGraceMinutes=0\n";
 
         // Chops a car at the spray garage for dirty money.
         static void DirtyCash(Play game)
@@ -56,7 +55,8 @@ namespace GTA4Overhaul.Tests
                 game.Do("F10"); game.Pick("Find a launderer");
                 Match m = Regex.Match(game.Do("NumPad0", "wait 500", "list"), @"at (\d+) (\d+)  blip Yellow ""Launderer""");
                 int x = int.Parse(m.Groups[1].Value), y = int.Parse(m.Groups[2].Value);
-                game.Do("goto " + x + " " + (y - 10) + " 10", "goto " + x + " " + (y - 2) + " 10", "E", "wait 500");
+                game.WalkUpTo(x, y, 2);
+                game.Do("E", "wait 500");
                 Assert.Contains("you: $5000", game.Do("list"));
             }
         }
@@ -118,7 +118,8 @@ namespace GTA4Overhaul.Tests
                 game.Do("goto " + x + " " + (y - 30) + " 10", "wait 3000");
                 Match boss = Regex.Match(game.Do("list"), @"at (-?\d+) (-?\d+)  blip Yellow ""Their boss""");
                 int bx = int.Parse(boss.Groups[1].Value), by = int.Parse(boss.Groups[2].Value);
-                game.Do("goto " + bx + " " + (by - 10) + " 10", "goto " + bx + " " + (by - 3) + " 10", "E");
+                game.WalkUpTo(bx, by, 3);
+                game.Do("E");
                 Assert.Matches(@"Hand over the goods and take the money \(honest\)|Pay and take the goods \(honest\)", game.Screen());
             }
         }
@@ -129,7 +130,7 @@ namespace GTA4Overhaul.Tests
             // With a bag 45% of the offers are pick-ups; a new game is a new roll.
             string pager = "";
             for (int i = 0; i < 10 && !pager.Contains("FROM: PICKUP"); i++)
-                using (var game = new Play(Calm, NoGrace, "GTA4Tutorial.txt", "seen=1", "GTA4Overhaul.sav", "bag=1\n"))
+                using (var game = new Play(Calm, Play.NoGrace, "GTA4Tutorial.txt", "seen=1", "GTA4Overhaul.sav", "bag=1\n"))
                 {
                     game.Do("wait 600");
                     game.Due("DeadDrops", "nextOffer");
@@ -143,7 +144,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void C9_ACourierComesWithHisBag()
         {
-            using (var game = new Play(Calm, NoGrace, "GTA4Tutorial.txt", "seen=1"))
+            using (var game = new Play(Calm, Play.NoGrace, "GTA4Tutorial.txt", "seen=1"))
             {
                 game.Do("wait 600");
                 game.Due("Couriers", "nextCourier");
@@ -156,7 +157,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void C10_APackageRunIsOffered()
         {
-            using (var game = new Play(Calm, NoGrace, "GTA4Tutorial.txt", "seen=1"))
+            using (var game = new Play(Calm, Play.NoGrace, "GTA4Tutorial.txt", "seen=1"))
             {
                 game.Do("wait 600");
                 game.Due("DeadDrops", "nextOffer");
@@ -168,7 +169,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void C12_ADrugVanCruisesNearby()
         {
-            using (var game = new Play(Calm, NoGrace, "GTA4Tutorial.txt", "seen=1"))
+            using (var game = new Play(Calm, Play.NoGrace, "GTA4Tutorial.txt", "seen=1"))
             {
                 game.Do("wait 600");
                 game.Due("DrugVans", "nextVan");
@@ -179,7 +180,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void C13_ABuyersOrderIsFilledWithTheDrugs()
         {
-            using (var game = new Play(Calm, NoGrace, "GTA4Tutorial.txt", "seen=1"))
+            using (var game = new Play(Calm, Play.NoGrace, "GTA4Tutorial.txt", "seen=1"))
             {
                 game.Do("wait 600");
                 game.Due("Orders", "nextOrder");

@@ -7,10 +7,8 @@ namespace GTA4Overhaul.Tests
     public class CrewTests
     {
         const string Seen = "GTA4Tutorial.txt";
-        const string Turf = "z=Hove Beach;1;500;1;0;200;200;10;0;0;0;0;0;100\n";
-        const string TwoMen = "m=Ivan;3;1;1;1;0;-1;0;0;L2;0\nm=Boris;3;1;1;1;0;-1;0;0;L2;0\n";
 
-        static Play Owner(string crew = Turf)
+        static Play Owner(string crew = Play.Turf)
         {
             var game = new Play(Seen, "seen=1", "GTA4Crew.sav", crew);
             game.Do("wait 2500", "money 20000");
@@ -41,7 +39,8 @@ namespace GTA4Overhaul.Tests
                 // D2: the fled leader, faced at his hideout, is recruited with E
                 Match leader = Regex.Match(game.Do("list"), @"at (-?\d+) (-?\d+)  blip Yellow ""Gang leader""");
                 int x = int.Parse(leader.Groups[1].Value), y = int.Parse(leader.Groups[2].Value);
-                game.Do("goto " + x + " " + (y - 12) + " 10", "goto " + x + " " + (y - 2) + " 10", "E", "wait 1000");
+                game.WalkUpTo(x, y, 2);
+                game.Do("E", "wait 1000");
                 Assert.Contains("THE LEADER WORKS FOR YOU", game.Pager());
             }
         }
@@ -49,7 +48,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void D4_ABodyguardIsSummonedByPhone()
         {
-            using (var game = Owner(TwoMen + Turf))
+            using (var game = Owner(Play.TwoMen + Play.Turf))
             {
                 game.Do("F10");
                 Assert.Contains("on the way by car", game.Pick("Summon 1 bodyguard"));
@@ -79,7 +78,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void D6_ACrewShakedownPaysDirty()
         {
-            using (var game = Owner(TwoMen + Turf))
+            using (var game = Owner(Play.TwoMen + Play.Turf))
             {
                 game.Do("F9");
                 game.Pick("Shakedown");
@@ -102,7 +101,7 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("Face him and press E", game.Pick("Meet your district leader"));
                 Match m = Regex.Match(game.Do("NumPad0", "wait 500", "list"), @"at (\d+) (\d+)  blip Green ""District leader""");
                 int x = int.Parse(m.Groups[1].Value), y = int.Parse(m.Groups[2].Value);
-                game.Do("goto " + x + " " + (y - 12) + " 10", "goto " + x + " " + (y - 3) + " 10");
+                game.WalkUpTo(x, y, 3);
                 Assert.Contains("hands over $", game.Do("E"));
                 Assert.Contains("z=Hove Beach;2;", game.File("GTA4Crew.sav"));
             }
@@ -151,12 +150,11 @@ namespace GTA4Overhaul.Tests
             }
         }
 
-        const string NoGrace = "[Tuning]\nGraceMinutes=0\n";
 
         [Fact]
         public void D8_TheBagmanCollectsAllTurfs()
         {
-            using (var game = Owner(TwoMen + Turf))
+            using (var game = Owner(Play.TwoMen + Play.Turf))
             {
                 game.Do("F9");
                 game.Pick("Send the BAGMAN");
@@ -169,7 +167,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void D13_D14_ARivalGangAttacksYourTurfAndDefendersAreBought()
         {
-            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", NoGrace, "GTA4Crew.sav", Turf))
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Crew.sav", Play.Turf))
             {
                 game.Do("wait 2500");
                 game.Due("CrewTurf", "nextRival");
@@ -185,7 +183,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void D14_IdleCrewIsSentToDefend()
         {
-            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", NoGrace, "GTA4Crew.sav", TwoMen + Turf))
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Crew.sav", Play.TwoMen + Play.Turf))
             {
                 game.Do("wait 2500");
                 game.Due("CrewTurf", "nextRival");
@@ -209,7 +207,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void D23_MemberPageBuysAWeapon()
         {
-            using (var game = Owner(TwoMen + Turf))
+            using (var game = Owner(Play.TwoMen + Play.Turf))
             {
                 game.Do("F9");
                 game.Pick("Ivan");

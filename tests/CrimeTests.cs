@@ -165,14 +165,11 @@ namespace GTA4Overhaul.Tests
             }
         }
 
-        const string Turf = "z=Hove Beach;1;500;1;0;200;200;10;0;0;0;0;0;100\n";
-        const string TwoMen = "m=Ivan;3;1;1;1;0;-1;0;0;L2;0\nm=Boris;3;1;1;1;0;-1;0;0;L2;0\n";
-        const string NoGrace = "[Tuning]\nGraceMinutes=0\n";
 
         [Fact]
         public void E15_E16_AHotZoneIsRaidedAndYourMenCanBeWarned()
         {
-            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", NoGrace, "GTA4Crew.sav", Turf,
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Crew.sav", Play.Turf,
                 "GTA4Heat.txt", "h=hove beach;70;200;200;10;Hove Beach;1\n"))
             {
                 game.Do("wait 3000");
@@ -193,14 +190,14 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void E7_E8_CrewHeistAndDistributionAreOrdered()
         {
-            using (var game = new Play(Seen, "seen=1", "GTA4Crew.sav", TwoMen + Turf))
+            using (var game = new Play(Seen, "seen=1", "GTA4Crew.sav", Play.TwoMen + Play.Turf))
             {
                 game.Do("wait 2500", "F9");
                 game.Pick("T1 Street hold-ups");
                 Assert.Contains("FROM: GANG", game.Do("NumPad0", "wait 100") + game.Pager());
                 Assert.Contains("queued gang-heist", game.File("GTA4GangServices.log"));
             }
-            using (var game = new Play(Seen, "seen=1", "GTA4Crew.sav", TwoMen + Turf))
+            using (var game = new Play(Seen, "seen=1", "GTA4Crew.sav", Play.TwoMen + Play.Turf))
             {
                 game.Do("wait 2500", "goto 900 300 10", "wait 2500", "F9");
                 string said = game.Pick("DISTRIBUTE drugs in") + game.Do("NumPad0", "wait 100");
@@ -211,7 +208,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void E18_IntelMarksMolesInAHotDistrict()
         {
-            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", NoGrace,
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", Play.NoGrace,
                 "GTA4Heat.txt", "h=hove beach;40;200;200;10;Hove Beach;1\n"))
             {
                 game.Do("wait 6000", "F10");
@@ -222,7 +219,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void E2_WithATurfTheGangDoesTheHit()
         {
-            using (var game = new Play(Seen, "seen=1", "GTA4Crew.sav", Turf))
+            using (var game = new Play(Seen, "seen=1", "GTA4Crew.sav", Play.Turf))
             {
                 game.Do("wait 1500", "money 20000");
                 AtTarget(game);

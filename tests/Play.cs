@@ -8,6 +8,11 @@ namespace GTA4Overhaul.Tests
     // the scripts' static state starts anew, as it does when the game loads them.
     public sealed class Play : IDisposable
     {
+        // Saved-game texts the tests start from.
+        public const string Turf = "z=Hove Beach;1;500;1;0;200;200;10;0;0;0;0;0;100\n";
+        public const string TwoMen = "m=Ivan;3;1;1;1;0;-1;0;0;L2;0\nm=Boris;3;1;1;1;0;-1;0;0;L2;0\n";
+        public const string NoGrace = "[Tuning]\nGraceMinutes=0\n";
+
         readonly AppDomain domain;
         public readonly Host Host;
         public readonly string Folder;
@@ -39,6 +44,12 @@ namespace GTA4Overhaul.Tests
             foreach (string line in Host.Command("list").Split('\n'))
                 if (line.Contains(text) && char.IsDigit(line[0])) return line.Substring(0, line.IndexOf('.'));
             throw new InvalidOperationException("nothing near like " + text);
+        }
+
+        // Walks up to (x, y) from the south and stops `stop` metres short, facing it.
+        public string WalkUpTo(int x, int y, int stop)
+        {
+            return Do("goto " + x + " " + (y - 12) + " 10", "goto " + x + " " + (y - stop) + " 10");
         }
 
         public string Screen() { return Host.Command("screen"); }
