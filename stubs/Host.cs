@@ -118,7 +118,8 @@ namespace GTA
                 case "spawn":
                     {
                         Vector3 at = Me.Position + new Vector3(1.5f + (float)Sim.Rng.NextDouble(), 0.5f, 0);
-                        if (w[1] == "car") World.CreateVehicle(new Model(w[2]), at); else World.CreatePed(new Model(w[2]), at);
+                        Entity made = w[1] == "car" ? (Entity)World.CreateVehicle(new Model(w[2]), at) : World.CreatePed(new Model(w[2]), at);
+                        made.held = false;   // a passer-by of the street, not a script's
                         Frame(); Output("[spawned " + w[2] + "]"); return;
                     }
                 case "list":

@@ -86,7 +86,7 @@ namespace GTA.Native
                 case "CLEAR_AREA_OF_COPS":
                     {
                         Vector3 c = new Vector3(a[0].Float, a[1].Float, a[2].Float);
-                        foreach (Ped p in Sim.Peds.Where(p => p.alive && p.PedType == PedType.Cop && p.Position.DistanceTo(c) <= a[3].Float).ToList()) p.Delete();
+                        foreach (Ped p in Sim.Peds.Where(p => p.alive && p.PedType == PedType.Cop && !p.held && p.Position.DistanceTo(c) <= a[3].Float).ToList()) p.Delete();
                         return null;
                     }
                 default: return null;

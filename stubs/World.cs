@@ -87,7 +87,7 @@ namespace GTA
 
     public abstract class Entity : @base.HandleObject
     {
-        internal bool alive = true;
+        internal bool alive = true, held = true;   // held: made by a script and not let go, which clear-area calls leave alone
         public readonly int Handle = ++Sim.NextHandle;
         public Vector3 Position { get; set; }
         public float Heading { get; set; }
@@ -95,7 +95,7 @@ namespace GTA
         public Model Model { get; protected set; }
         public bool Exists() { return alive; }
         public virtual void Delete() { alive = false; foreach (Blip b in Sim.Blips.Where(b => b.Owner == this).ToList()) b.Delete(); }
-        public void NoLongerNeeded() { }
+        public void NoLongerNeeded() { held = false; }
         public Blip AttachBlip() { return Blip.Add(Position, this); }
         public override bool Equals(object o) { return o is Entity e && e.Handle == Handle; }
         public override int GetHashCode() { return Handle; }
