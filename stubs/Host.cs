@@ -155,6 +155,7 @@ namespace GTA
                     return;
                 case "money": Sim.Player.Money = n; Frame(); return;
                 case "wanted": Sim.Player.WantedLevel = n; Frame(); return;
+                case "freshsave": foreach (Blip b in Sim.Blips.Where(b => b.Icon == BlipIcon.Building_Safehouse).ToList()) b.Delete(); Frame(); return;
             }
             Keys key;
             if (TryKey(line.Trim(), out key)) { Press(key); return; }

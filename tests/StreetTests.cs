@@ -155,6 +155,19 @@ namespace GTA4Overhaul.Tests
         }
 
         [Fact]
+        public void B18_ASafehouseIsBoughtWhereTheMapShowsNone()
+        {
+            using (var game = new Play("GTA4Tutorial.txt", "seen=1"))
+            {
+                game.Do("freshsave", "wait 600", "goto 300 500 10", "money 3000", "K");
+                Assert.Contains("Not enough money", game.Pick("Establish safehouse"));
+                game.Do("money 9000");
+                Assert.Contains("Safehouse established.", game.Pick("Establish safehouse"));
+                Assert.Contains("blip Green \"Safehouse\" at 300.0, 500.0", game.Do("NumPad0", "wait 5500", "list"));
+            }
+        }
+
+        [Fact]
         public void B23_B24_CrewFetchesLabDrugs_MarkASafehouse()
         {
             using (var game = new Play("GTA4Tutorial.txt", "seen=1", "GTA4Base.sav", "lab=300;500;10;1;0;8,0,0,0,0,0\n",
