@@ -153,6 +153,7 @@ namespace GTA
                         target.Hurt(Me, wp, 1000); Frame(); Output("[" + target.Model.Name + " is dead]");
                     }
                     return;
+                case "hurt": if (item is Ped hurt) { hurt.Hurt(null, Weapon.Handgun_Glock, int.Parse(w[2])); Frame(); Output("[" + hurt.Model.Name + " health " + hurt.Health + "]"); } return;
                 case "money": Sim.Player.Money = n; Frame(); return;
                 case "wanted": Sim.Player.WantedLevel = n; Frame(); return;
                 case "freshsave": foreach (Blip b in Sim.Blips.Where(b => b.Icon == BlipIcon.Building_Safehouse).ToList()) b.Delete(); Frame(); return;

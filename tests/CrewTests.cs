@@ -217,5 +217,21 @@ namespace GTA4Overhaul.Tests
                 Assert.DoesNotContain("you: $20000", game.Do("list"));
             }
         }
+
+        [Fact]
+        public void D24_ADownedBodyguardIsPatchedUpOnlyFromClose()
+        {
+            using (var game = Owner(Play.TwoMen + Play.Turf))
+            {
+                game.Do("F10"); game.Pick("Summon 2 bodyguards");
+                game.Do("NumPad0", "wait 6000", "goto 215 215 10");
+                Assert.Contains("Ivan is down!", game.Do("hurt " + game.Number("\"Ivan\"") + " 110", "wait 1000"));
+                Match ivan = Regex.Match(game.Do("E", "list"), @"health 10  at (\d+) (\d+)  blip Green ""Ivan""");
+                Assert.True(ivan.Success);
+                game.Do("goto " + ivan.Groups[1].Value + " " + (int.Parse(ivan.Groups[2].Value) + 3) + " 10");
+                Assert.Contains("You patched Ivan up", game.Do("E"));
+                Assert.Contains("health 60  at " + ivan.Groups[1].Value, game.Do("list"));
+            }
+        }
     }
 }
