@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -231,6 +232,36 @@ namespace GTA4Overhaul.Tests
                 game.Do("goto " + ivan.Groups[1].Value + " " + (int.Parse(ivan.Groups[2].Value) + 3) + " 10");
                 Assert.Contains("You patched Ivan up", game.Do("E"));
                 Assert.Contains("health 60  at " + ivan.Groups[1].Value, game.Do("list"));
+            }
+        }
+
+        [Fact]
+        public void D22_ARivalGangWarIsJoinedAndWon()
+        {
+            using (var game = Owner())
+            {
+                // a new game day rolls the day's rival events; the war is the one waited for
+                for (int i = 0; i < 80 && !Regex.IsMatch(game.File("GTA4Crew.sav"), @"rvl=\d"); i++)
+                {
+                    game.Due("CrewTurf", "lastEventDay", long.MaxValue);
+                    game.Do("wait 200");
+                }
+                // the war is 500-1500 m away: looked for on the radar from a few points around
+                Match at = Match.Empty;
+                foreach (string x in new[] { "200", "-800", "1200" })
+                    foreach (string y in new[] { "200", "-800", "1200" })
+                        if (!at.Success) at = Regex.Match(game.Do("goto " + x + " " + y + " 10", "list"), @"""Gang war [^""]+"" at ([\d.-]+), ([\d.-]+)");
+                game.Do("goto " + at.Groups[1].Value + " " + at.Groups[2].Value + " 10", "wait 1000", "B");
+                game.Pick("RIVAL WAR NEARBY");
+                string joined = game.Pick("JOIN the");
+                var foe = Gangs.All.First(g => joined.Contains("The " + g.Name + " are your enemies"));
+                // the side joined wins when 7 of the other side are down: $1200 + $400 a kill
+                for (int i = 0; i < 40 && game.Do("list").Contains("you: $20000"); i++)
+                {
+                    Match m = Regex.Matches(game.Do("list"), @"(\d+)\. ped (\S+) +\d+ m  health [1-9]").Cast<Match>().FirstOrDefault(x => foe.Models.Contains(x.Groups[2].Value));
+                    game.Do(m != null ? "shoot " + m.Groups[1].Value : "wait 1500", "wait 500");
+                }
+                Assert.Contains("you: $24000", game.Do("list"));
             }
         }
     }

@@ -5,15 +5,15 @@ using GTA;
 
 namespace GTA4Overhaul.Tests
 {
-    // Runs in the game's AppDomain: brings a script's timer to now, so that the timed job starts
-    // on the script's next tick through its own timer.
+    // Runs in the game's AppDomain: brings a script's timer to now (or to the value given), so that
+    // the timed job starts on the script's next tick through its own timer.
     public sealed class Inside : MarshalByRefObject
     {
-        public void Due(Host host, string script, string field)
+        public void Due(Host host, string script, string field, object value)
         {
             Script s = host.Scripts.First(x => x.GetType().Name == script);
             FieldInfo f = s.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            f.SetValue(s, Environment.TickCount);
+            f.SetValue(s, value ?? Environment.TickCount);
         }
 
         // Models of the live objects held on the player's ped.

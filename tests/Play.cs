@@ -70,10 +70,10 @@ namespace GTA4Overhaul.Tests
         public string Pager() { Do("Delete", "wait 1500"); return Screen(); }
 
         // Brings the timer field of a script to now: its timed job starts on the next tick.
-        public void Due(string script, string field)
+        public void Due(string script, string field, object value = null)
         {
             var inside = (Inside)domain.CreateInstanceAndUnwrap(typeof(Inside).Assembly.FullName, typeof(Inside).FullName);
-            inside.Due(Host, script, field);
+            inside.Due(Host, script, field, value);
         }
 
         // The models of the props on the player's ped.
