@@ -264,5 +264,23 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("you: $24000", game.Do("list"));
             }
         }
+
+        [Fact]
+        public void D18_ARivalTurfIsBoughtFromItsLeaderWithCleanMoney()
+        {
+            using (var game = Owner(Play.Turf + "tru=firefly projects;60.0\ntof=firefly projects\n"))
+            {
+                game.Do("money 3000", "goto 900 300 10", "wait 5000", "J");
+                game.Pick("Call a meeting and BUY the turf  ($5400");
+                Match meet = Regex.Match(game.Do("wait 1000", "list"), @"""Turf meeting"" at ([\d.-]+), ([\d.-]+)");
+                if (meet.Success) game.Do("goto " + meet.Groups[1].Value + " " + meet.Groups[2].Value + " 10", "wait 2000");
+                Match boss = Regex.Match(game.Do("list"), @"at (\d+) (\d+)  blip Green ""Turf leader""");
+                game.WalkUpTo(int.Parse(boss.Groups[1].Value), int.Parse(boss.Groups[2].Value), 2);
+                Assert.Contains("He wants $5400 in CLEAN money. You have $3000 clean.", game.Do("E"));
+                Assert.Contains("bought Firefly Projects", game.Do("money 9000", "E"));
+                Assert.Contains("z=Firefly Projects;", game.File("GTA4Crew.sav"));
+                Assert.Contains("you: $3600", game.Do("list"));
+            }
+        }
     }
 }
