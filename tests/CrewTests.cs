@@ -282,5 +282,20 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("you: $3600", game.Do("list"));
             }
         }
+
+        [Fact]
+        public void D19_AZoneThatLostTrustTurnsToYou()
+        {
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Crew.sav", Play.Turf + "tru=firefly projects;5.0;900.0;300.0;10.0\n"))
+            {
+                game.Do("wait 2500");
+                for (int i = 0; i < 30 && !game.File("GTA4Crew.sav").Contains("z=Firefly Projects;"); i++)
+                {
+                    game.Due("CrewTurf", "nextCoupCheck");
+                    game.Do("wait 300");
+                }
+                Assert.Contains("PROJECTS TURNED ON THE", game.Pager());
+            }
+        }
     }
 }
