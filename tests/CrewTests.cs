@@ -297,5 +297,19 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("PROJECTS TURNED ON THE", game.Pager());
             }
         }
+
+        [Fact]
+        public void D16_TheOutsidersStrikeAndTheirZoneIsRetakenWithJ()
+        {
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Crew.sav", Play.Turf + "os=Firefly Projects;0;5\nosn=5000;0\n"))
+            {
+                Assert.Matches("coming for you|FROM: TURF", game.Do("wait 3000") + game.Pager());
+                Assert.Contains("The Outsiders hold Firefly Projects. Press J to take it back.", game.Do("goto 900 300 10", "wait 4000"));
+                Assert.Contains("GANG WAR in Firefly Projects", game.Do("J", "wait 8000"));
+                KillRivals(game, 16);
+                Assert.Contains("z=Firefly Projects;", game.File("GTA4Crew.sav"));
+                Assert.DoesNotContain("os=", game.File("GTA4Crew.sav"));
+            }
+        }
     }
 }
