@@ -311,5 +311,20 @@ namespace GTA4Overhaul.Tests
                 Assert.DoesNotContain("os=", game.File("GTA4Crew.sav"));
             }
         }
+
+        [Fact]
+        public void D17_TheCrewIsSentToAttackARivalZone()
+        {
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Crew.sav", Play.TwoMen + Play.Turf))
+            {
+                game.Do("wait 2500", "money 500", "goto 900 300 10", "wait 4000", "F9");
+                Assert.Contains("Guns and ammo for 2 men cost $800.", game.Pick("Send my crew to ATTACK Firefly Projects"));
+                game.Do("money 20000", "F9");
+                game.Pick("Send my crew to ATTACK Firefly Projects");
+                Assert.Contains("Your crew is here: the GANG WAR for Firefly Projects is on", game.Do("wait 10000"));
+                KillRivals(game, 16);
+                Assert.Contains("z=Firefly Projects;", game.File("GTA4Crew.sav"));
+            }
+        }
     }
 }
