@@ -155,6 +155,29 @@ namespace GTA4Overhaul.Tests
         }
 
         [Fact]
+        public void B16_ACalledOffChaseMakesALaterDealASting()
+        {
+            using (var game = new Play("GTA4Tutorial.txt", "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Overhaul.sav", "bag=1\nd0=20\n"))
+            {
+                // ten cops down at no cost calls the chase off; the sting it may arm is rolled each time
+                string said = "";
+                for (int cycle = 0; cycle < 8 && !said.Contains("STING!"); cycle++)
+                {
+                    game.Do("goto 200 200 10", "wanted 2", "wait 500");
+                    for (int i = 0; i < 10; i++)
+                    {
+                        game.Do("spawn ped M_Y_COP");
+                        game.Do("shoot " + Regex.Match(game.Do("list"), @"(\d+)\. ped M_Y_COP +\d+ m  health 100").Groups[1].Value, "wait 300");
+                    }
+                    Assert.Contains("wanted 0", game.Do("wait 1500", "list"));
+                    game.Do("goto " + (300 + cycle * 20) + " 100 10", "spawn ped M_Y_STREET_01", "G");
+                    said = game.Pick("OFFER Weed") + game.Do("NumPad0");
+                }
+                Assert.Contains("wanted 2", game.Do("list"));
+            }
+        }
+
+        [Fact]
         public void B18_ASafehouseIsBoughtWhereTheMapShowsNone()
         {
             using (var game = new Play("GTA4Tutorial.txt", "seen=1"))
