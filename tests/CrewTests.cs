@@ -326,5 +326,30 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("z=Firefly Projects;", game.File("GTA4Crew.sav"));
             }
         }
+
+        [Fact]
+        public void D15_ATraitorIsFoundThroughTheInformantAndKilled()
+        {
+            const string ThreeTurfs = Play.Turf + "z=Firefly Projects;1;800;0;0;900;300;10;0;0;0;0;0;100\nz=South Bohan;1;800;0;0;300;900;10;0;0;0;0;0;100\n";
+            using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Crew.sav", ThreeTurfs))
+            {
+                game.Do("wait 2500", "money 300");
+                for (int i = 0; i < 40 && !game.File("GTA4Crew.sav").Contains("tr="); i++)
+                {
+                    game.Due("CrewTurf", "nextTraitorCheck");
+                    game.Do("wait 300");
+                }
+                game.Do("B"); game.Pick("TRAITOR");
+                Assert.Contains("The tip costs $500.", game.Pick("Ask your informant about the traitor"));
+                game.Do("money 20000", "B"); game.Pick("TRAITOR");
+                game.Pick("Ask your informant about the traitor");
+                // the red blip marks his spot; near it (or already near) he shows up
+                Match spot = Regex.Match(game.Do("NumPad0", "wait 1500", "list"), @"""Traitor [^""]*"" at ([\d.-]+), ([\d.-]+)");
+                if (spot.Success) game.Do("goto " + spot.Groups[1].Value + " " + spot.Groups[2].Value + " 10", "wait 1500");
+                string shot = game.Do("shoot " + game.Number("\"Traitor\""), "wait 1500");
+                Assert.Contains("the traitor's stash - a duffel bag dropped", shot);
+                Assert.Contains("killed a traitor", shot);
+            }
+        }
     }
 }
