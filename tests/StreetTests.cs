@@ -155,6 +155,28 @@ namespace GTA4Overhaul.Tests
         }
 
         [Fact]
+        public void B12_ACarLeftAwayWithItemsInItsTrunkIsStolenBurnedOrSeized()
+        {
+            using (var game = new Play("GTA4Tutorial.txt", "seen=1", "GTA4Overhaul.sav", "car=sultan;0;250;200;10;0;0\n", "GTA4Loadout.sav", "td=10,0,0,0,0,0\n"))
+            {
+                game.Do("wait 3000", "goto 500 200 10");
+                // 48 minutes away, then a roll every 10 minutes: both brought to now
+                string said = "";
+                for (int i = 0; i < 30 && !said.Contains("FROM: CAR"); i++)
+                {
+                    game.Due("Overhaul", "awayMs", 2880000);
+                    game.Due("Overhaul", "nextEventRoll");
+                    said = game.Do("wait 700") + game.Screen();
+                }
+                // torched: the trunk is lost with it; stolen or taken by the police: got back by getting in
+                if (Regex.IsMatch(game.File("GTA4Overhaul.sav"), @"car=sultan;.*;1\r?\n")) { Assert.Contains("td=0,0,0,0,0,0", game.File("GTA4Loadout.sav")); return; }
+                Match car = Regex.Match(game.Do("list"), @"car sultan +\d+ m  health \d+  at (-?\d+) (-?\d+)  blip Red");
+                game.Do("goto " + car.Groups[1].Value + " " + car.Groups[2].Value + " 10");
+                Assert.Contains("You got your car back!", game.Do("enter " + game.Number("car sultan"), "wait 1500"));
+            }
+        }
+
+        [Fact]
         public void B16_ACalledOffChaseMakesALaterDealASting()
         {
             using (var game = new Play("GTA4Tutorial.txt", "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Overhaul.sav", "bag=1\nd0=20\n"))
