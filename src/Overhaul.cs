@@ -196,8 +196,9 @@ namespace GTA4Overhaul
             for (int i = crooks.Count - 1; i >= 0; i--)
             {
                 Crook k = crooks[i];
-                // Crooks are forgotten when they die, despawn or get more than 450 m away.
-                if (!Compat.Ok(k.P) || Compat.Dead(k.P) || Ui.Dist(k.P.Position, pl.Position) > 450f) { crooks.RemoveAt(i); continue; }
+                // Crooks are forgotten once the kill scan has seen them dead, or when they despawn
+                // or get more than 450 m away.
+                if (!Compat.Ok(k.P) || (Compat.Dead(k.P) && deadSeen.Contains(k.P)) || Ui.Dist(k.P.Position, pl.Position) > 450f) { crooks.RemoveAt(i); continue; }
                 bool near = Ui.Dist(k.P.Position, pl.Position) < 25f;
                 if (VigilanteRules.IsArrest(near, now - k.LastBlip > 0, now - k.LastBlip))
                 {

@@ -177,6 +177,24 @@ namespace GTA4Overhaul.Tests
         }
 
         [Fact]
+        public void B15_PoliceWorkCountsAKillAndAnArrestOfBlippedCrooks()
+        {
+            using (var game = new Play("GTA4Tutorial.txt", "seen=1"))
+            {
+                game.Do("wait 1500", "spawn car police");
+                game.Do("enter " + game.Number("car police"), "goto 300 300 10", "spawn ped M_Y_STREET_03");
+                game.Do("crook " + game.Number("M_Y_STREET_03"), "goto 400 300 10", "spawn ped M_Y_STREET_04");
+                game.Do("crook " + game.Number("M_Y_STREET_04"), "wait 2000");
+                game.Do("shoot " + game.Number("M_Y_STREET_04"), "wait 1000", "goto 300 300 10");
+                string rep = game.Do("arrest " + game.Number("M_Y_STREET_03"), "wait 5000", "F5", "wait 300") + game.Screen();
+                // the kill is police work, not a murder: hit rep and no heat
+                Assert.Contains("Rep hit +0.5", rep);
+                Assert.Contains("Heat: 0", rep);
+                Assert.Contains("an arrest on police w", rep);
+            }
+        }
+
+        [Fact]
         public void B16_ACalledOffChaseMakesALaterDealASting()
         {
             using (var game = new Play("GTA4Tutorial.txt", "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Overhaul.sav", "bag=1\nd0=20\n"))
