@@ -85,7 +85,7 @@ namespace GTA4Overhaul.Tests
                 game.Pick("Shakedown");
                 Match m = Regex.Match(game.Do("NumPad0", "wait 92000"), @"Shakedown (done: \+\$(\d+)|went wrong)");
                 Assert.True(m.Success);
-                if (m.Groups[2].Success) Assert.InRange(int.Parse(m.Groups[2].Value), 400, 900);
+                if (m.Groups[2].Success) Assert.InRange(int.Parse(m.Groups[2].Value), 400, 990);   // $400-900, +10% for the second man
             }
         }
 
@@ -225,7 +225,9 @@ namespace GTA4Overhaul.Tests
             using (var game = Owner(Play.TwoMen + Play.Turf))
             {
                 game.Do("F10"); game.Pick("Summon 2 bodyguards");
-                game.Do("NumPad0", "wait 6000", "goto 215 215 10");
+                game.Do("NumPad0");
+                for (int i = 0; i < 20 && !game.Do("wait 1000", "list").Contains("\"Ivan\""); i++) { }
+                game.Do("goto 215 215 10");
                 Assert.Contains("Ivan is down!", game.Do("hurt " + game.Number("\"Ivan\"") + " 110", "wait 1000"));
                 Match ivan = Regex.Match(game.Do("E", "list"), @"health 10  at (\d+) (\d+)  blip Green ""Ivan""");
                 Assert.True(ivan.Success);
@@ -288,13 +290,13 @@ namespace GTA4Overhaul.Tests
         {
             using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Crew.sav", Play.Turf + "tru=firefly projects;5.0;900.0;300.0;10.0\n"))
             {
-                game.Do("wait 2500");
+                string said = game.Do("wait 2500");
                 for (int i = 0; i < 30 && !game.File("GTA4Crew.sav").Contains("z=Firefly Projects;"); i++)
                 {
                     game.Due("CrewTurf", "nextCoupCheck");
-                    game.Do("wait 300");
+                    said += game.Do("wait 300");
                 }
-                Assert.Contains("PROJECTS TURNED ON THE", game.Pager());
+                Assert.Contains("Rep turf +3 (a coup in firefly projects)", said);
             }
         }
 
