@@ -199,9 +199,9 @@ namespace GTA4Overhaul.Tests
         {
             using (var game = new Play("GTA4Tutorial.txt", "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Overhaul.sav", "bag=1\nd0=20\n"))
             {
-                // ten cops down at no cost calls the chase off; the sting it may arm is rolled each time
+                // ten cops down at no cost calls the chase off; the sting it may arm is rolled each time, and a customer may refuse
                 string said = "";
-                for (int cycle = 0; cycle < 8 && !said.Contains("STING!"); cycle++)
+                for (int cycle = 0; cycle < 14 && !said.Contains("STING!"); cycle++)
                 {
                     game.Do("goto 200 200 10", "wanted 2", "wait 500");
                     for (int i = 0; i < 10; i++)
