@@ -228,7 +228,10 @@ namespace GTA4Overhaul.Tests
                 game.Do("NumPad0");
                 for (int i = 0; i < 20 && !game.Do("wait 1000", "list").Contains("\"Ivan\""); i++) { }
                 game.Do("goto 215 215 10");
-                Assert.Contains("Ivan is down!", game.Do("hurt " + game.Number("\"Ivan\"") + " 110", "wait 1000"));
+                // he is down once he is on foot, out of the car that brought him
+                string said = game.Do("hurt " + game.Number("\"Ivan\"") + " 110");
+                for (int i = 0; i < 10 && !said.Contains("Ivan is down!"); i++) said += game.Do("wait 1000");
+                Assert.Contains("Ivan is down!", said);
                 Match ivan = Regex.Match(game.Do("E", "list"), @"health 10  at (\d+) (\d+)  blip Green ""Ivan""");
                 Assert.True(ivan.Success);
                 game.Do("goto " + ivan.Groups[1].Value + " " + (int.Parse(ivan.Groups[2].Value) + 3) + " 10");
