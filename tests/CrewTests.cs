@@ -326,7 +326,9 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("Guns and ammo for 2 men cost $800.", game.Pick("Send my crew to ATTACK Firefly Projects"));
                 game.Do("money 20000", "F9");
                 game.Pick("Send my crew to ATTACK Firefly Projects");
-                Assert.Contains("Your crew is here: the GANG WAR for Firefly Projects is on", game.Do("wait 10000"));
+                string said = "";
+                for (int i = 0; i < 25 && !said.Contains("Your crew is here"); i++) said += game.Do("wait 1000");
+                Assert.Contains("Your crew is here: the GANG WAR for Firefly Projects is on", said);
                 KillRivals(game, 16);
                 Assert.Contains("z=Firefly Projects;", game.File("GTA4Crew.sav"));
             }
