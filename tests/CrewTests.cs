@@ -111,11 +111,16 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void D10_ProtectionMoneyFromAStore()
         {
-            using (var game = Owner())
-            {
-                game.Do("goto 400 110 10", "J");
-                Assert.Contains("Protection money collected: +$", game.Pick("Collect protection"));
-            }
+            // one owner in five refuses (and is left alone for five minutes): another game then
+            string said = "";
+            for (int i = 0; i < 5 && !said.Contains("Protection money collected: +$"); i++)
+                using (var game = Owner())
+                {
+                    game.Do("goto 400 110 10", "J");
+                    said = game.Pick("Collect protection");
+                    Assert.Matches(@"Protection money collected: \+\$|The owner refuses to pay", said);
+                }
+            Assert.Contains("Protection money collected: +$", said);
         }
 
         [Fact]
