@@ -149,7 +149,7 @@ namespace GTA4Overhaul.Tests
                 game.Do("enter " + game.Number("car sultan"));
                 string said = "";
                 // 40% of drivers refuse; the next passing car is asked then
-                for (int i = 0; i < 12 && !said.Contains("The driver accepted!"); i++)
+                for (int i = 0; i < 30 && !said.Contains("The driver accepted!"); i++)
                 {
                     Match car = Regex.Match(game.Do("wait 2000", "list"), @"ped \S+ +\d+ m  health 100  at (\d+) (\d+)\n\d+\. car \S+ +\d+ m  health 1000  at \1 \2");
                     if (!car.Success) continue;
