@@ -69,18 +69,14 @@ namespace GTA4Overhaul.Tests
         // The last pager message, replayed with the pager key.
         public string Pager() { Do("Delete", "wait 1500"); return Screen(); }
 
-        // Brings the timer field of a script to now: its timed job starts on the next tick.
-        public void Due(string script, string field, object value = null)
-        {
-            var inside = (Inside)domain.CreateInstanceAndUnwrap(typeof(Inside).Assembly.FullName, typeof(Inside).FullName);
-            inside.Due(Host, script, field, value);
-        }
+        // Brings the timer field of a script to now (or sets it to the value given): its timed job
+        // starts on the next tick.
+        public void Due(string script, string field, object value = null) { InGame().Due(Host, script, field, value); }
 
         // The models of the props on the player's ped.
-        public string OnPlayer()
-        {
-            return ((Inside)domain.CreateInstanceAndUnwrap(typeof(Inside).Assembly.FullName, typeof(Inside).FullName)).OnPlayer();
-        }
+        public string OnPlayer() { return InGame().OnPlayer(); }
+
+        Inside InGame() { return (Inside)domain.CreateInstanceAndUnwrap(typeof(Inside).Assembly.FullName, typeof(Inside).FullName); }
 
         public string File(string name) { string p = Path.Combine(Folder, name); return System.IO.File.Exists(p) ? System.IO.File.ReadAllText(p) : null; }
 
