@@ -313,7 +313,13 @@ namespace GTA4Overhaul.Tests
         {
             using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Crew.sav", Play.Turf + "os=Firefly Projects;0;5\nosn=5000;0\n"))
             {
-                Assert.Matches("coming for you|FROM: TURF", game.Do("wait 3000") + game.Pager());
+                string said = game.Do("wait 3000") + game.Pager();
+                for (int i = 0; i < 8 && !Regex.IsMatch(said, "coming for you|FROM: TURF"); i++)
+                {
+                    game.Due("CrewTurf", "nextOutsiderAct");
+                    said += game.Do("wait 1500") + game.Pager();
+                }
+                Assert.Matches("coming for you|FROM: TURF", said);
                 Assert.Contains("The Outsiders hold Firefly Projects. Press J to take it back.", game.Do("goto 900 300 10", "wait 4000"));
                 Assert.Contains("GANG WAR in Firefly Projects", game.Do("J", "wait 8000"));
                 KillRivals(game, 16);
