@@ -155,7 +155,7 @@ namespace GTA
                     return;
                 case "hurt": if (item is Ped hurt) { hurt.Hurt(null, Weapon.Handgun_Glock, int.Parse(w[2])); Frame(); Output("[" + hurt.Model.Name + " health " + hurt.Health + "]"); } return;
                 case "crook": if (item is Ped crook) { crook.AttachBlip(); Frame(); Output("[" + crook.Model.Name + " is marked wanted]"); } return;
-                case "arrest": if (item is Ped cuffed) { foreach (Blip b in Sim.Blips.Where(b => b.Owner == cuffed).ToList()) b.Delete(); Frame(); Output("[" + cuffed.Model.Name + " is arrested]"); } return;
+                case "arrest": if (item is Ped cuffed) { cuffed.DropBlips(); Frame(); Output("[" + cuffed.Model.Name + " is arrested]"); } return;
                 case "money": Sim.Player.Money = n; Frame(); return;
                 case "wanted": Sim.Player.WantedLevel = n; Frame(); return;
                 case "freshsave": foreach (Blip b in Sim.Blips.Where(b => b.Icon == BlipIcon.Building_Safehouse).ToList()) b.Delete(); Frame(); return;

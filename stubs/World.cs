@@ -94,7 +94,8 @@ namespace GTA
         public bool Visible { get; set; } = true;
         public Model Model { get; protected set; }
         public bool Exists() { return alive; }
-        public virtual void Delete() { alive = false; foreach (Blip b in Sim.Blips.Where(b => b.Owner == this).ToList()) b.Delete(); }
+        public virtual void Delete() { alive = false; DropBlips(); }
+        internal void DropBlips() { foreach (Blip b in Sim.Blips.Where(b => b.Owner == this).ToList()) b.Delete(); }
         public void NoLongerNeeded() { held = false; }
         public Blip AttachBlip() { return Blip.Add(Position, this); }
         public override bool Equals(object o) { return o is Entity e && e.Handle == Handle; }

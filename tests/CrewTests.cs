@@ -266,9 +266,10 @@ namespace GTA4Overhaul.Tests
                 string joined = game.Pick("JOIN the");
                 var foe = Gangs.All.First(g => joined.Contains("The " + g.Name + " are your enemies"));
                 // the side joined wins when 7 of the other side are down: $1200 + $400 a kill
-                for (int i = 0; i < 40 && game.Do("list").Contains("you: $20000"); i++)
+                string seen;
+                for (int i = 0; i < 40 && (seen = game.Do("list")).Contains("you: $20000"); i++)
                 {
-                    Match m = Regex.Matches(game.Do("list"), @"(\d+)\. ped (\S+) +\d+ m  health [1-9]").Cast<Match>().FirstOrDefault(x => foe.Models.Contains(x.Groups[2].Value));
+                    Match m = Regex.Matches(seen, @"(\d+)\. ped (\S+) +\d+ m  health [1-9]").Cast<Match>().FirstOrDefault(x => foe.Models.Contains(x.Groups[2].Value));
                     game.Do(m != null ? "shoot " + m.Groups[1].Value : "wait 1500", "wait 500");
                 }
                 Assert.Contains("you: $24000", game.Do("list"));
