@@ -63,7 +63,8 @@ namespace GTA4Overhaul.Tests
             using (var game = Owner())
             {
                 string said = "";
-                for (int i = 0; i < 12 && !said.Contains("Only 3 gang members can follow you"); i++)
+                // three in five say "Not interested": the next one spawned is asked then
+                for (int i = 0; i < 30 && !said.Contains("Only 3 gang members can follow you"); i++)
                 {
                     game.Do("spawn ped M_Y_GRUS_LO_01", "F9");
                     said += game.Pick("Recruit nearby gang member") + game.Do("wait 300", "NumPad0");

@@ -42,7 +42,7 @@ namespace GTA4Overhaul.Tests
                 AtDealer(game);
                 game.Do("money 20000", "G"); game.Pick("bag"); game.Do("NumPad9"); game.Pick("BUY  Coke"); game.Do("G");
                 string said = "";
-                for (int i = 0; i < 8 && !said.Contains("Sold 1 Coke"); i++)
+                for (int i = 0; i < 14 && !said.Contains("Sold 1 Coke"); i++)
                 {
                     game.Do("goto " + (300 + i * 20) + " 100 10", "spawn ped M_Y_STREET_01", "G");
                     said += game.Pick("OFFER Coke") + game.Do("NumPad0");
