@@ -52,9 +52,10 @@ namespace GTA4Overhaul.Tests
             {
                 game.Do("wait 1000", "money 3000", "B"); game.Pick("SNIPER");
                 Assert.DoesNotContain("ORDER GIVEN", game.Pick("Sniper COVER"));
-                game.Do("NumPad0", "money 20000", "B"); game.Pick("SNIPER");
+                // a refused row leaves the menu on its page; NumPad0 there steps back, and after 6 s is also the stuck-menu key
+                game.Do("money 20000");
                 game.Pick("Sniper COVER");
-                game.Do("NumPad0", "B"); game.Pick("BUTCHERS");
+                game.Pick("back to the overview"); game.Pick("BUTCHERS");
                 game.Pick("Call the BUTCHERS");
                 Assert.Contains("you: $14500", game.Do("NumPad0", "wait 4000", "list"));
             }
