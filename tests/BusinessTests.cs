@@ -88,15 +88,19 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void C7_DrugsDeliveredToTheTrunk()
         {
-            using (var game = new Play())
-            {
-                game.Do("wait 26000", "Y");
-                int price = int.Parse(Regex.Match(game.Screen(), @"Weed x10 delivered to my trunk  \$(\d+)").Groups[1].Value);
-                game.Pick("Weed x10 delivered");
-                Assert.Contains("you: $" + (5000 - price), game.Do("NumPad0", "list"));
-                game.Do("wait 91000");
-                Assert.Contains("td=10,0,0,0,0,0", game.File("GTA4Loadout.sav"));
-            }
+            // one runner in twelve is picked up by the police and the order is lost: another game then
+            string trunk = "";
+            for (int i = 0; i < 4 && !trunk.Contains("td=10,0,0,0,0,0"); i++)
+                using (var game = new Play())
+                {
+                    game.Do("wait 26000", "Y");
+                    int price = int.Parse(Regex.Match(game.Screen(), @"Weed x10 delivered to my trunk  \$(\d+)").Groups[1].Value);
+                    game.Pick("Weed x10 delivered");
+                    Assert.Contains("you: $" + (5000 - price), game.Do("NumPad0", "list"));
+                    game.Do("wait 91000");
+                    trunk = game.File("GTA4Loadout.sav") ?? "";
+                }
+            Assert.Contains("td=10,0,0,0,0,0", trunk);
         }
 
         [Fact]
