@@ -316,7 +316,7 @@ namespace GTA4Overhaul
             {
                 int wi = id - 200;
                 if (!Loadout.CanCarry(p, wi)) Ui.Msg("No free " + Loadout.ClassName[Loadout.Class[wi]] + " slot - store another weapon first.");
-                else { Loadout.SetAmmo(p, wi, Storage.Weapons[wi]); Storage.Weapons[wi] = -1; }
+                else { Loadout.Give(p, wi, Storage.Weapons[wi]); Storage.Weapons[wi] = -1; }
             }
             else { CloseMenu(); return; }
             // Every move is saved at once, so a crash does not undo a trade.

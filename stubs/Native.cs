@@ -71,6 +71,7 @@ namespace GTA.Native
                 case "REMOVE_ALL_CHAR_WEAPONS": P(a[0]).Weapons.RemoveAll(); return null;
                 case "SET_CURRENT_CHAR_WEAPON": P(a[0]).Weapons.Select((Weapon)a[1].Int); return null;
                 case "CLEAR_CHAR_TASKS_IMMEDIATELY": P(a[0]).Task.ClearAll(); return null;
+                case "TASK_FOLLOW_NAV_MESH_TO_COORD": P(a[0]).Task.GoTo(new Vector3(a[1].Float, a[2].Float, a[3].Float)); return null;
                 case "SET_CHAR_VISIBLE": P(a[0]).Visible = a[1].Int != 0; return null;
                 case "SET_TIME_OF_DAY": Sim.GameMinutes = a[0].Int * 60 + a[1].Int; return null;
                 case "SET_TIME_SCALE": Sim.TimeScale = a[0].Float; return null;

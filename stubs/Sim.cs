@@ -37,13 +37,16 @@ namespace GTA
             foreach (var pl in Map.Places) Blip.Add(new Vector3(pl.Item2, pl.Item3, Map.GroundZ), null).Setup(pl.Item1, pl.Item4);
         }
 
-        // One frame of ms milliseconds: the game clock (2 real seconds a game minute) and movement.
+        // One frame of ms milliseconds: the game clock (2 real seconds a game minute) and movement;
+        // a car drives by its task only while a living driver other than the player sits in it.
         public static void Step(int ms)
         {
             GameMinutes = (GameMinutes + ms * TimeScale / 2000.0) % 1440;
             float sec = ms * TimeScale / 1000f;
             foreach (Vehicle v in Vehicles.Where(v => v.alive && v.goalSpeed > 0).ToList())
             {
+                Ped driver = v.GetPedOnSeat(VehicleSeat.Driver);
+                if (driver == null || !driver.isAlive || driver == Player.Character) { v.Speed = 0; continue; }
                 if (v.follow != null && v.follow.alive) v.goal = v.follow.Position;
                 v.Position = Toward(v.Position, v.goal, v.goalSpeed * sec, v.follow != null ? 6f : 0f);
                 v.Speed = v.Position.DistanceTo(v.goal) < 1f ? 0 : v.goalSpeed;

@@ -180,7 +180,7 @@ namespace GTA
         }
         internal void Unseat(Ped p)
         {
-            foreach (var kv in seats.Where(kv => kv.Value == p).ToList()) seats.Remove(kv.Key);
+            foreach (var kv in seats.Where(kv => kv.Value == p).ToList()) { seats.Remove(kv.Key); if (kv.Key == VehicleSeat.Driver) goalSpeed = Speed = 0; }
             if (p.vehicle == this) { p.vehicle = null; p.Position = Position + new Vector3(2f, 0, 0); }
         }
         public override void Delete() { foreach (Ped p in seats.Values.ToList()) Unseat(p); base.Delete(); }

@@ -171,13 +171,21 @@ namespace GTA4Overhaul.Tests
         }
 
         [Fact]
-        public void C12_ADrugVanCruisesNearby()
+        public void C12_ADrugVanIsTakenAndParkedInAYard()
         {
             using (var game = new Play(Calm, Play.NoGrace, "GTA4Tutorial.txt", "seen=1"))
             {
                 game.Do("wait 600");
                 game.Due("DrugVans", "nextVan");
                 Assert.Contains("A drug van is cruising nearby", game.Do("wait 1000"));
+                Match van = Regex.Match(game.Do("list"), @"at ([\d-]+) ([\d-]+)  blip \w+ ""Drug van""");
+                game.Do("goto " + van.Groups[1].Value + " " + van.Groups[2].Value + " 10");
+                Assert.Contains("DRUG VAN taken!", game.Do("enter " + game.Number("\"Drug van\""), "wait 1000"));
+                Match yard = Regex.Match(game.Do("list"), @"""Van yard \d"" at ([\d.-]+), ([\d.-]+), [\d.-]+ \(route\)");
+                game.Do("goto " + yard.Groups[1].Value + " " + yard.Groups[2].Value + " 10", "leave");
+                Assert.Contains("Van parked.", game.Do("wait 4000"));        // and it stays parked
+                game.Do("goto " + yard.Groups[1].Value + " " + (float.Parse(yard.Groups[2].Value) + 200) + " 10");
+                Assert.Matches(@"Van delivered: \+\$\d+", game.Do("wait 1500"));
             }
         }
 

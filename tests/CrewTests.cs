@@ -67,6 +67,7 @@ namespace GTA4Overhaul.Tests
                 for (int i = 0; i < 30 && !said.Contains("Only 3 gang members can follow you"); i++)
                 {
                     game.Do("spawn ped M_Y_GRUS_LO_01", "F9");
+                    if (i == 0) Assert.Contains("Recruit nearby gang member ($300)", game.Screen());   // what the pick charges: $300 + $150 a man
                     said += game.Pick("Recruit nearby gang member") + game.Do("wait 300", "NumPad0");
                 }
                 Assert.Equal(3, Regex.Matches(said, "joined your gang as a").Count);

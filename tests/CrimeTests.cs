@@ -46,20 +46,34 @@ namespace GTA4Overhaul.Tests
         }
 
         [Fact]
-        public void E4_E5_SniperCoverAndButchersAreBought()
+        public void E4_E5_SniperCoverAndButchersAreBoughtAndTheButchersDealWithAnInformant()
         {
-            using (var game = new Play(Seen, "seen=1"))
-            {
-                game.Do("wait 1000", "money 3000", "B"); game.Pick("SNIPER");
-                Assert.DoesNotContain("ORDER GIVEN", game.Pick("Sniper COVER"));
-                // a refused row leaves the menu on its page; NumPad0 there steps back, and after 6 s is also the stuck-menu key
-                game.Do("money 20000");
-                game.Pick("Sniper COVER");
-                game.Pick("back to the overview"); game.Pick("BUTCHERS");
-                game.Pick("Call the BUTCHERS");
-                Assert.Contains("you: $14500", game.Do("NumPad0", "wait 4000", "list"));
-            }
+            // one butcher job in ten is rolled to fail when it is ordered (the services log says which): then it is ordered in a new game
+            for (int i = 0; ; i++)
+                using (var game = new Play(Seen, "seen=1", "GTA4Settings.ini", Play.NoGrace, "GTA4Heat.txt", "h=hove beach;40;200;200;10;Hove Beach;1\n"))
+                {
+                    game.Do("wait 6000", "money 3000", "B"); game.Pick("SNIPER");
+                    Assert.DoesNotContain("ORDER GIVEN", game.Pick("Sniper COVER"));
+                    // a refused row leaves the menu on its page; NumPad0 there steps back, and after 6 s is also the stuck-menu key
+                    game.Do("money 20000");
+                    game.Pick("Sniper COVER");
+                    game.Pick("back to the overview"); game.Pick("BUTCHERS");
+                    game.Pick("Call the BUTCHERS");
+                    Assert.Contains("you: $14500", game.Do("NumPad0", "wait 4000", "list"));
+                    game.Do("B"); game.Pick("BUTCHERS");
+                    game.Pick("Butchers on the");
+                    game.Do("NumPad0", "wait 100");
+                    if (!game.File("GTA4GangServices.log").Contains("butch-mole \"The butchers go after the informant\" price 2200 cut 0 success True") && i < 3) continue;
+                    for (int w = 0; w < 24 && Heat(game) > 10; w++) game.Do("wait 5000");
+                    Assert.InRange(Heat(game), 0, 10);                            // 40, less 30 for an informant or 60 for an agent
+                    string pages = "";
+                    for (int back = 0; back < 5; back++) pages += game.Pager();   // the pager key steps back through the last messages
+                    Assert.Matches("(POLICE INFORMANT|UNDERCOVER AGENT) TAKEN", pages);
+                    return;
+                }
         }
+
+        static int Heat(Play game) { return int.Parse(Regex.Match(game.File("GTA4Heat.txt"), @"h=hove beach;(\d+)").Groups[1].Value); }
 
         [Fact]
         public void E6_TheGangTaxiComes()
@@ -104,8 +118,11 @@ namespace GTA4Overhaul.Tests
             }
         }
 
+        // The list number of a living ped within 10 m.
+        static string Close(Play game) { return Regex.Match(game.Do("list"), @"(\d+)\. ped \S+  \d m  health [1-9]").Groups[1].Value; }
+
         [Fact]
-        public void E12_E14_ArmoredTransportNeedsRepAndCanBeAborted()
+        public void E12_E14_ArmoredTransportIsRobbedWhereItStopsOrAborted()
         {
             using (var low = new Play(Seen, "seen=1"))
             {
@@ -117,6 +134,18 @@ namespace GTA4Overhaul.Tests
                 game.Do("wait 1000", "F6"); game.Pick("T3 Armored transport");
                 game.Do("wait 1000", "F6");
                 Assert.Contains("Heist aborted (heist reputation -2)", game.Pick("Abort current heist"));
+            }
+            using (var game = new Play(Seen, "seen=1", "GTA4Heists.sav", "rep=6\n"))
+            {
+                game.Do("wait 1000", "F6"); game.Pick("T3 Armored transport");
+                Match truck = Regex.Match(game.Do("wait 1000", "list"), @"at ([\d-]+) ([\d-]+)  blip Yellow ""Armored transport""");
+                game.Do("goto " + truck.Groups[1].Value + " " + (int.Parse(truck.Groups[2].Value) - 5) + " 10");
+                game.Do("aim " + Close(game), "wait 3000", "aim");           // the guards get out; the truck stays
+                for (string guard = Close(game); guard != ""; guard = Close(game)) game.Do("shoot " + guard);
+                Assert.Contains("DUFFEL BAG of cash fell out", game.Do("wait 1500"));
+                Match bag = Regex.Match(game.Do("list"), @"""Cash from the transport"" at ([\d.-]+), ([\d.-]+)");
+                string take = game.Do("goto " + bag.Groups[1].Value + " " + bag.Groups[2].Value + " 10", "wait 2000");
+                Assert.InRange(int.Parse(Regex.Match(take, @"Got \$(\d+) in cash").Groups[1].Value), 12000, 20000);
             }
         }
 

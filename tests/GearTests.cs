@@ -18,7 +18,7 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("No shop close enough", game.Do("T"));
                 game.Do("money 20000", "goto 520 145 10", "wait 1500", "T");
                 Assert.Contains("Bought a silencer for pistols", game.Pick("Silencer for pistols"));
-                Assert.Contains("Silencer fitted", game.Do("NumPad0", "L"));
+                Assert.Contains("Silencer fitted. Shots now carry only 22 m for cops", game.Do("NumPad0", "L"));   // 110 m, a fifth silenced
                 Assert.Contains("SILENCER", game.Do("wait 300") + game.Screen());
                 Assert.NotEqual("", game.OnPlayer());             // F2: the silencer prop is on the gun
                 Assert.Contains("fit=7", game.File("GTA4Silencers.txt"));
@@ -57,12 +57,13 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void F8_TheTrunkKeepsTheBag()
         {
-            using (var game = new Play(Seen, "seen=1", "GTA4Switches.txt", "Debug=0"))
+            using (var game = new Play(Seen, "seen=1", "GTA4Switches.txt", "Debug=0", "GTA4Loadout.sav", "tw=0;20\n"))
             {
                 game.Do("wait 26000", "Y");
                 Assert.Contains("TRUNK", game.Screen().ToUpper());
-                game.Pick("Store Glock (60 ammo)");
-                Assert.Contains("Equip Glock (60 ammo)", game.Screen());
+                game.Pick("Equip Glock (20 ammo)");                // onto the 60 in hand
+                game.Pick("Store Glock (80 ammo)");
+                Assert.Contains("Equip Glock (80 ammo)", game.Screen());
                 Assert.NotNull(game.File("GTA4Loadout.sav"));
             }
         }
