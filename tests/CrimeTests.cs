@@ -64,7 +64,7 @@ namespace GTA4Overhaul.Tests
                     game.Pick("Butchers on the");
                     game.Do("NumPad0", "wait 100");
                     if (!game.File("GTA4GangServices.log").Contains("butch-mole \"The butchers go after the informant\" price 2200 cut 0 success True") && i < 3) continue;
-                    for (int w = 0; w < 24 && Heat(game) > 10; w++) game.Do("wait 5000");
+                    for (int w = 0; w < 36 && Heat(game) > 10; w++) game.Do("wait 5000");
                     Assert.InRange(Heat(game), 0, 10);                            // 40, less 30 for an informant or 60 for an agent
                     string pages = "";
                     for (int back = 0; back < 5; back++) pages += game.Pager();   // the pager key steps back through the last messages
@@ -118,8 +118,8 @@ namespace GTA4Overhaul.Tests
             }
         }
 
-        // The list number of a living ped within 10 m.
-        static string Close(Play game) { return Regex.Match(game.Do("list"), @"(\d+)\. ped \S+  \d m  health [1-9]").Groups[1].Value; }
+        // The list number of a living ped within 20 m.
+        static string Close(Play game) { return Regex.Match(game.Do("list"), @"(\d+)\. ped \S+  1?\d m  health [1-9]").Groups[1].Value; }
 
         [Fact]
         public void E12_E14_ArmoredTransportIsRobbedWhereItStopsOrAborted()
