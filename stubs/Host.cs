@@ -136,8 +136,8 @@ namespace GTA
                                 + (b != null ? "  blip " + b.Color + (b.Name.Length > 0 ? " \"" + b.Name + "\"" : "") : ""));
                         }
                         if (listed.Count == 0) Output("[nothing near]");
-                        // The map's blips that the scripts placed, as the player sees them on the radar.
-                        foreach (Blip b in Sim.Blips.Where(b => b.Owner == null && b.Type == BlipType.Coordinate && b.Position.DistanceTo(Me.Position) < 1000f))
+                        // The map's blips that the scripts placed, as the player sees them on the radar, and the GPS route's end however far.
+                        foreach (Blip b in Sim.Blips.Where(b => b.Owner == null && b.Type == BlipType.Coordinate && (b.Position.DistanceTo(Me.Position) < 1000f || b.RouteActive)))
                             Output("   blip " + b.Color + (b.Name.Length > 0 ? " \"" + b.Name + "\"" : "") + " at " + b.Position + (b.RouteActive ? " (route)" : ""));
                         return;
                     }
