@@ -12,6 +12,7 @@ namespace GTA4Overhaul
         /// 300 = $600.
         /// </summary>
         int RecruitCost() { return 300 + 150 * AliveCount(); }
+        int RecruitCost(bool defender) { return defender ? RecruitCost() / 2 : RecruitCost(); }
 
         void Recruit()
         {
@@ -29,7 +30,7 @@ namespace GTA4Overhaul
             if (!force && TurfAt(pl) == null) { Ui.Msg("You can only recruit gang members in a turf you own."); return; }
             // Gang members defending your turf cost half price and accept 90% of the time instead
             // of 40%.
-            int cost = free ? 0 : (isDefender ? RecruitCost() / 2 : RecruitCost());
+            int cost = free ? 0 : RecruitCost(isDefender);
             if (Player.Money < cost) { Ui.Msg("Not enough money ($" + cost + ")."); return; }
             if (!free && rng.NextDouble() > (isDefender ? 0.9 : 0.4)) { Ui.Msg("\"Not interested.\""); return; }
             if (free && !force)

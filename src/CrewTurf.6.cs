@@ -629,7 +629,7 @@ namespace GTA4Overhaul
             menu.Title = "CREW  Cash $" + Player.Money + "   Crew " + AliveCount() + "/" + 8;
             // Another module may take over the page.
             if (crewPageBuild != null && crewPageBuild()) return;
-            if (FindRecruit(pl) is Ped recruit) menu.Add(1, "Recruit nearby gang member ($" + (IsDefender(recruit) ? RecruitCost() / 2 : RecruitCost()) + ")");
+            if (FindRecruit(pl) is Ped recruit) menu.Add(1, "Recruit nearby gang member ($" + RecruitCost(IsDefender(recruit)) + ")");
             if (Idle() > 0) menu.Add(-1, "Summon bodyguards: press F10 (phone) > Summon.   With you now: " + Present() + " of " + 3 + ".");
             if (Idle() > 0 && DefendInfoText() != null && defendTag == null) menu.Add(60, "DEFEND: send my idle crew (up to " + 8 + ", free): " + DefendInfoText());
             if (Present() > 0)

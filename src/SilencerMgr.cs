@@ -387,7 +387,7 @@ namespace GTA4Overhaul
                 if (SilencerState.Fit(w, out why))
                 {
                     if (playSounds) Play("silencer_fit.wav", false);
-                    SilencerState.Hearing(SilencerState.ClassOf(w), true, out float copsHear, out float civsHear);
+                    SilencerState.Hearing(SilencerState.ClassOf(w), true, out float copsHear, out _);
                     Ui.Msg("Silencer fitted. Shots now carry only " + ((int)copsHear).ToString() + " m for cops - press L again to take it off. F8 lines the model up.");
                     // The prop is reattached on the next tick.
                     propWeapon = -999; // re-attach the fitted model
