@@ -183,6 +183,7 @@ namespace GTA4Overhaul
             for (int g = 0; g < Gangs.All.Length; g++) { Gangs.Zones[g] = 0; Gangs.NativeOwned[g] = 0; }
             foreach (Turf t in turfs) if (t.Gang >= 0 && t.Gang < Gangs.All.Length) Gangs.Zones[t.Gang]++;
             int wiped = 0;
+            bool newlyWiped = false;
             for (int g = 0; g < Gangs.All.Length; g++)
             {
                 List<string> zs = Gangs.ZonesOf(g);
@@ -200,13 +201,13 @@ namespace GTA4Overhaul
                     Bus.Earn(Player, 10000);
                     Ui.Msg("The " + Gangs.All[g].Name + " are WIPED OUT! You own every one of their neighbourhoods. +$10000 from their stash, and their bonus is up +10%.");
                     Phone.Send("GANGS", "THE " + Gangs.All[g].Name.ToUpper() + " ARE FINISHED. THEY WILL NEVER RAID YOU AGAIN.");
-                    // wiped counts only the gangs checked so far in this loop, so the +$100000
-                    // fires only when the last gang in the array is the one that has just been
-                    // wiped and every earlier gang is already gone.
-                    if (wiped == Gangs.All.Length) { Bus.Earn(Player, 100000); Phone.Send("GANGS", "EVERY GANG IN LIBERTY CITY IS GONE. THE CITY IS YOURS. +$100000"); }
+                    newlyWiped = true;
                 }
                 wipedAnnounced[g] = allGone;
             }
+            // The +$100000 is paid after every gang has been checked, when a gang wiped in this
+            // refresh completes the set, whatever its place in the array.
+            if (newlyWiped && wiped == Gangs.All.Length) { Bus.Earn(Player, 100000); Phone.Send("GANGS", "EVERY GANG IN LIBERTY CITY IS GONE. THE CITY IS YOURS. +$100000"); }
             gangsReady = true;
         }
 
