@@ -481,6 +481,8 @@ namespace GTA4Overhaul
                 if (!carred)
                 {
                     // no car could spawn: they are already in the zone on foot
+                    cattack.Men.Clear();
+                    cattack.Men.AddRange(back);
                     foreach (Member mb in back)
                     {
                         mb.Away = null; mb.HurtUntil = 0;
