@@ -442,9 +442,10 @@ namespace GTA4Overhaul
                 }
                 // Abandoned: too long away from the van and the deal is off.
                 bool in2 = PlayerDrivesVan(pl);
-                // awayMs grows 500 per tick (Interval 500) while the van is not yet parked and the
-                // player is over 60 m from it. 25000 ms ends the job. Any other tick resets it.
-                if (dropStage == 0 && !in2 && Ui.Dist(pl.Position, van.Position) > 60f) awayMs += 500;
+                // awayMs grows 500 per tick (Interval 500) while the van is not yet parked, no crew
+                // pickup is pending and the player is over 60 m from it. 25000 ms ends the job. Any
+                // other tick resets it.
+                if (dropStage == 0 && gangVanAt == 0 && !in2 && Ui.Dist(pl.Position, van.Position) > 60f) awayMs += 500;
                 else awayMs = 0;
                 if (awayMs > 25000)
                 {

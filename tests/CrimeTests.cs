@@ -258,6 +258,17 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("FROM: GANG", game.Do("NumPad0", "wait 1000") + game.Pager());
                 Assert.Contains("queued gang-hit", game.File("GTA4GangServices.log"));
             }
+            // a drug van left away from the yards: the crew collects it while you keep away
+            using (var game = new Play(Seen, "seen=1", "GTA4Crew.sav", Play.Turf, "GTA4Settings.ini", Play.NoGrace))
+            {
+                game.Do("wait 1500");
+                game.Due("DrugVans", "nextVan");
+                Match van = Regex.Match(game.Do("wait 1000", "list"), @"at ([\d-]+) ([\d-]+)  blip \w+ ""Drug van""");
+                game.Do("goto " + van.Groups[1].Value + " " + van.Groups[2].Value + " 10", "enter " + game.Number("\"Drug van\""), "wait 1000", "leave");
+                game.Do("goto " + van.Groups[1].Value + " " + (int.Parse(van.Groups[2].Value) + 100) + " 10", "F9");
+                game.Pick("Leave your parked drug van");
+                Assert.Contains("YOUR PEOPLE COLLECTED", game.Do("wait 46000") + game.Pager());
+            }
         }
     }
 }
