@@ -86,7 +86,7 @@ namespace GTA4Overhaul
             foreach (string n in All[g].Native)
             {
                 int ov;
-                if (!Override.TryGetValue(n, out ov) || ov == g) r.Add(n);
+                if (!Override.TryGetValue(n, out ov) || ov == g || ov < 0) r.Add(n);
             }
             foreach (KeyValuePair<string, int> kv in Override)
                 if (kv.Value == g && !r.Contains(kv.Key)) r.Add(kv.Key);
@@ -99,7 +99,7 @@ namespace GTA4Overhaul
             string n = Boroughs.Norm(zoneName);
             // An override wins over native turf. Overrides are looked up by the normalised name,
             // so keys must be stored normalised.
-            int o; if (Override.TryGetValue(n, out o)) return o;
+            int o; if (Override.TryGetValue(n, out o) && o >= 0) return o;
             for (int gi = 0; gi < All.Length; gi++)
                 foreach (string h in All[gi].Native) if (h == n) return gi;
             // Unlisted zones fall back by island number. Any island not listed maps to gang 0.
