@@ -186,6 +186,7 @@ namespace GTA4Overhaul
         /// </summary>
         public static void Refresh(string name, Ped pl, bool shouldBeOn)
         {
+            Load();
             GearItem it = Get(name);
             if (it.Kind == 0) return;
             if (shouldBeOn) Apply(name, pl, true);
