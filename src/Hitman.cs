@@ -315,8 +315,9 @@ namespace GTA4Overhaul
       foreach (Npc n in guards) { Util.DropBlip(ref n.B); Bus.RemoveSpecial(n.P); if (Compat.Ok(n.P)) { try { n.P.NoLongerNeeded(); } catch { } } }
       guards.Clear();
       Bus.RemoveSpecial(target);
-      // The target himself is not released here, unlike in Cancel; the bench and escort go either
+      // The target himself is released here, as in Cancel; the bench and escort go either
       // way.
+      if (Compat.Ok(target)) { try { target.NoLongerNeeded(); } catch { } }
       if (Compat.Ok(tCar)) { try { tCar.NoLongerNeeded(); } catch { } }
       tCar = null; mobile = false; bike = false; route = false; wander = false; idleKind = 0;
       DropEscort();
