@@ -130,7 +130,7 @@ namespace GTA4Overhaul
                             pos = blips[i].Position;
                             return true;
                         }
-                        if (kinds[t] == BlipType.PickupObject)
+                        if (kinds[t] == BlipType.Object)
                         {
                             pos = blips[i].Position;
                             return true;
