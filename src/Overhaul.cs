@@ -2280,7 +2280,7 @@ namespace GTA4Overhaul
                     if (key == "bag") hasBag = val == "1";
                     else if (key == "mask") { masked = val == "1"; Bus.Masked = masked; }
                     else if (key == "gift") mopedGifted = val == "1";
-                    else if (key.Length == 2 && key[0] == 'd')
+                    else if (key.Length == 2 && key[0] == 'd' && key != "dl")
                     {
                         // Only the keys d0 to d5 map to stock. Other two-letter d keys are
                         // ignored.

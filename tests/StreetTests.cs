@@ -18,6 +18,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void B1_B4_BuyABagAndDrugsFromADealer()
         {
+            string saved;
             using (var game = new Play())
             {
                 AtDealer(game);
@@ -31,6 +32,13 @@ namespace GTA4Overhaul.Tests
                 Assert.Contains("BAG 2/40", game.Screen());
                 game.Do("G");
                 Assert.Contains("d0=2", game.File("GTA4Overhaul.sav"));
+                saved = game.File("GTA4Overhaul.sav");
+            }
+            // a loaded game still knows the buyer as his regular
+            using (var game = new Play("GTA4Overhaul.sav", saved))
+            {
+                AtDealer(game);
+                Assert.Contains("Regular -2%", game.Do("G") + game.Screen());
             }
         }
 
