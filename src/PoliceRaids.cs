@@ -125,6 +125,9 @@ namespace GTA4Overhaul
                 CleanupTeams();
                 DropWarn();
                 pendingZone = null;
+                activeZone = null;
+                DropRing();
+                DropZoneMarks();
                 Bus.RaidFight = false;
                 Director.Ended("raid");
             }
