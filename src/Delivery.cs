@@ -254,9 +254,9 @@ namespace GTA4Overhaul
             Bus.SpendClean(Player, cost);
             Rep.StyleAddCapped("bribe", 6f, 12f, 2880000, "bribed the chief");
             Raids.ReduceAll(0.2f);
-            // Index 0 is set to a duration of 1440 game minutes, which is one game day. The judge
-            // below gets 2880, which is two.
-            Raids.ChiefUntil[0] = Raids.GameMinutes + 1440;
+            // The chief's island is set to a duration of 1440 game minutes, which is one game day.
+            // The judge below gets 2880, which is two.
+            Raids.ChiefUntil[island] = Raids.GameMinutes + 1440;
             Meeting.Bribed = true;
             Raids.Save();
             Phone.Send("TASK FORCE", "THE " + Boroughs.IslandLabel[island].ToUpper() + " CHIEF IS ON YOUR PAYROLL FOR A GAME DAY. $" + cost

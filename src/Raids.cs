@@ -60,7 +60,7 @@ namespace GTA4Overhaul
         public static bool BlockedAt(Vector3 p) { return Until.Count > 0 && Blocked(ZoneKey(p)); }
         public static int MinutesLeft(string zoneNorm) { long t; return Until.TryGetValue(zoneNorm, out t) ? (int)Math.Max(0, t - gameMin) : 0; }
         public static bool JudgeActive { get { return gameMin < JudgeUntil; } }
-        public static bool ChiefActive(int isl) { long t; return ChiefUntil.TryGetValue(0, out t) && gameMin < t; }
+        public static bool ChiefActive(int isl) { long t; return ChiefUntil.TryGetValue(isl, out t) && gameMin < t; }
         public static float Threshold { get { return BaseThreshold * (JudgeActive ? 1.5f : 1f); } }
 	// Per-zone threshold: a bribed judge raises every zone, a bribed chief only the
 	// zone on her beat.

@@ -167,6 +167,7 @@ namespace GTA4Overhaul.Tests
                 game.Do("F10");
                 Assert.Contains("bribed the chief", game.Pick("BRIBE the police chief now"));
                 Assert.Matches("FROM: (CHIEF|TASK FORCE)", game.Do("NumPad0", "wait 1500") + game.Pager());
+                Assert.Matches(@"chief=[1-4];", game.File("GTA4Heat.txt"));   // on the payroll for his island
             }
         }
 
