@@ -174,6 +174,7 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void E19_AStreetRaceAgainstTheDriverBeside()
         {
+            for (int round = 0; ; round++)
             using (var game = new Play(Seen, "seen=1"))
             {
                 game.Do("wait 4000", "spawn car sultan");
@@ -191,8 +192,11 @@ namespace GTA4Overhaul.Tests
                 string countdown = "";
                 for (int i = 0; i < 30 && !countdown.Contains("GO!"); i++) countdown += game.Do("wait 500");
                 Match finish = Regex.Match(game.Do("list"), @"blip Blue ""Race finish"" at ([\d.-]+), ([\d.-]+)");
+                // list shows map blips within 1000 m, the finish may be 1100 m off: then race again in a new game
+                if (!finish.Success && round < 3) continue;
                 Assert.Contains("You won the race! +$1000", game.Do("goto " + finish.Groups[1].Value + " " + finish.Groups[2].Value + " 10", "wait 1000"));
                 Assert.Contains("you: $5500", game.Do("list"));
+                return;
             }
         }
 
