@@ -91,13 +91,13 @@ namespace GTA4Overhaul
                 Phone.Send("RAID", men + " MEN ARE ON THEIR WAY TO " + ZoneName(pendingZone ?? "the zone").ToUpper()
                     + ". THEY CAN COVER FOR PEOPLE YOU DO NOT GET OUT - BUT GETTING THEM OUT IS STILL BETTER.");
             };
-            // E next to the warn blip in your turf = free warning [v8]
+            // E next to the warn blip in your turf = free warning
             KeyDown += delegate (object s, KeyEventArgs e) {
                 // Ui.Owner being null keeps E from firing the warning while another menu holds the
                 // keys.
                 if (e.Key == System.Windows.Forms.Keys.E && Ui.Owner == null && NearWarnSpot()) Warn(false);
             };
-            // F10 entry: warn your men from the phone (paid) [v8]
+            // F10 entry: warn your men from the phone (paid)
             Bus.RaidWarnInfo = delegate () {
                 return pendingZone != null && ownedZone && !warned
                     ? "Warn my men in " + ZoneName(pendingZone) + " before the raid ($" + 600 + ")" : null;
@@ -183,7 +183,7 @@ namespace GTA4Overhaul
                     float h;
                     Raids.Heat.TryGetValue(kv.Key, out h);
                     float gain = Raids.HeatPerMinute;
-                    // an active chief on the island slows the heat build [v14]
+                    // an active chief on the island slows the heat build
                     if (kv.Value.X != 0f && Raids.ChiefActive(Boroughs.Island(kv.Value))) gain *= 0.75f;
                     // Heat is capped at 200.
                     Raids.Heat[kv.Key] = Math.Min(200f, h + gain);
@@ -243,7 +243,7 @@ namespace GTA4Overhaul
                     double a = b * Math.PI * 2 / 20.0;
                     try { Blip m = Blip.AddBlip(new Vector3(pendingPos.X + (float)Math.Cos(a) * ZoneRadius, pendingPos.Y + (float)Math.Sin(a) * ZoneRadius, pendingPos.Z)); m.Color = BlipColor.Red; m.Scale = 0.6f; zoneRing.Add(m); } catch { }
                 }
-                // [v11] the safe point: on a street 450-600 away from the zone
+                // the safe point: on a street 450-600 away from the zone
                 if (ownedZone)
                 {
                     Vector3 f = Ui.Around(pendingPos, rng, 450f, 600f);
@@ -290,7 +290,7 @@ namespace GTA4Overhaul
             // at 0.8: 2 men give 40 %, 4 or more give 80 %.
             if (failedEvac && raidDefenders > 0 && rng.NextDouble() < Math.Min(0.8, 0.2 * raidDefenders))
             {
-                // defenders sent to the zone covered for the men [v8]
+                // defenders sent to the zone covered for the men
                 failedEvac = false;
                 Phone.Send("RAID", "YOUR " + raidDefenders + " MEN HELD THE LINE IN " + ZoneName(zone).ToUpper()
                     + ": NOBODY WAS LEFT TO BE TAKEN. NO PENALTY.");
@@ -440,7 +440,7 @@ namespace GTA4Overhaul
             return Compat.Ok(pl) && !Compat.Dead(pl) && Ui.Dist2D(pl.Position, warnPos) <= 12f;
         }
 
-        // byPhone = paid warning from the phone menu (works anywhere) [v8]
+        // byPhone = paid warning from the phone menu (works anywhere)
         private string Warn(bool byPhone)
         {
             if (pendingZone == null || !ownedZone) return "No raid is coming to a turf of yours.";
@@ -557,7 +557,7 @@ namespace GTA4Overhaul
             }
 
             // If the player has walked far away without killing them, the team
-            // regroups near him at a fair distance - it never lets go for good [v3].
+            // regroups near him at a fair distance - it never lets go for good.
             if (teamsSpawned && now >= nextRelocate)
             {
                 nextRelocate = now + 10000;
@@ -633,7 +633,7 @@ namespace GTA4Overhaul
                 Phone.Send("RAID", "THE RAID ON " + ZoneName(zone).ToUpper() + " IS OVER. YOU DID NOT WARN YOUR MEN IN TIME. " + (cons != null ? cons.ToUpper() : "") + " THE TASK FORCE TOOK DOWN " + taken + ".");
             }
             else Phone.Send("RAID", "THE RAID ON " + ZoneName(zone).ToUpper() + " IS OVER. THE TASK FORCE TOOK DOWN " + taken + ". INCOME AND DEALERS ARE BACK.");
-            Raids.Protect(zone, Raids.RandomProtectMinutes()); // grace period before this zone's next raid [v8]
+            Raids.Protect(zone, Raids.RandomProtectMinutes()); // grace period before this zone's next raid
             // 1440 game minutes is one game day.
             Raids.SlowUntil = Raids.GameMinutes + 1440L;
             nextAnyRaid = Environment.TickCount + rng.Next(Raids.AnyCooldownMinMs, Raids.AnyCooldownMaxMs);
