@@ -100,7 +100,7 @@ namespace GTA4Overhaul
             // F10 entry: warn your men from the phone (paid)
             Bus.RaidWarnInfo = delegate () {
                 return pendingZone != null && ownedZone && !warned
-                    ? "Warn my men in " + ZoneName(pendingZone) + " before the raid ($" + 600 + ")" : null;
+                    ? "Warn my men in " + ZoneName(pendingZone) + " before the raid ($" + Raids.WarnCost + ")" : null;
             };
             Bus.RaidWarn = delegate () { return Warn(true); };
             Boot.Done("PoliceRaids");
@@ -257,7 +257,7 @@ namespace GTA4Overhaul
                     // means walking there.
                     warnPos = Util.SidewalkSpot(pendingPos); // in the zone itself: walking there is the point
                     try { warnBlip = Blip.AddBlip(warnPos); warnBlip.Color = BlipColor.Green; warnBlip.Scale = 1.3f; warnBlip.RouteActive = true; Util.NameBlip(warnBlip, "Warn your men (E)"); } catch { }
-                    Phone.Send("INFORMANT", "SWAT AND THE FBI MOVE ON YOUR TURF " + ZoneName(pendingZone).ToUpper() + " IN 2 MINUTES. WARN YOUR MEN OR THEY GET ARRESTED: CALL THEM FROM THE PHONE (F10 > WARN MY MEN, $" + 600 + ") OR GO TO THE GREEN BLIP AND PRESS E (FREE). THEN NOBODY IS LEFT TO ARREST.");
+                    Phone.Send("INFORMANT", "SWAT AND THE FBI MOVE ON YOUR TURF " + ZoneName(pendingZone).ToUpper() + " IN 2 MINUTES. WARN YOUR MEN OR THEY GET ARRESTED: CALL THEM FROM THE PHONE (F10 > WARN MY MEN, $" + Raids.WarnCost + ") OR GO TO THE GREEN BLIP AND PRESS E (FREE). THEN NOBODY IS LEFT TO ARREST.");
                 }
                 else Phone.Send("INFORMANT", "SWAT AND THE FBI ARE STAGING NEAR " + ZoneName(pendingZone).ToUpper() + " - THE HEAT THERE IS TOO HIGH. THEY MOVE IN ABOUT 2 MINUTES. GET YOUR PEOPLE OUT.");
                 // Only one raid is queued per check.
@@ -449,8 +449,8 @@ namespace GTA4Overhaul
             {
                 // Money is checked before spending, so a short player is told the price and is not
                 // marked as warned.
-                if (Player.Money < 600) return "Warning your men costs $" + 600 + ".";
-                Bus.SpendBlack(Player, 600);
+                if (Player.Money < Raids.WarnCost) return "Warning your men costs $" + Raids.WarnCost + ".";
+                Bus.SpendBlack(Player, Raids.WarnCost);
             }
             warned = true;
             DropWarn();
@@ -665,7 +665,7 @@ namespace GTA4Overhaul
                 int s = Math.Max(0, (pendingAt - now) / 1000);
                 lines.Add("RAID ON " + ZoneName(pendingZone).ToUpper());
                 lines.Add("In " + s / 60 + ":" + (s % 60).ToString("00") + (ownedZone ? (warned ? "   YOUR MEN ARE WARNED" : "   NOT WARNED YET") : ""));
-                if (ownedZone && !warned) lines.Add("F10 > Warn my men ($" + 600 + "), or go to the green blip and press E");
+                if (ownedZone && !warned) lines.Add("F10 > Warn my men ($" + Raids.WarnCost + "), or go to the green blip and press E");
             }
             else if (activeZone != null && teamsSpawned)
             {
