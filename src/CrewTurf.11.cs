@@ -694,7 +694,7 @@ namespace GTA4Overhaul
             RivalWar w = rw;
             // rw is cleared first, so any code reached from here sees no war in progress.
             rw = null;
-            DespawnRivalWar2(w);
+            ReleaseRivalWar(w);
             Util.DropBlip(ref w.B);
             int now = Environment.TickCount;
             string zone = Boroughs.Norm(w.Zone);

@@ -208,7 +208,7 @@ namespace GTA4Overhaul
             public bool Live;
         }
 
-        private void DespawnRivalWar2(RivalWar w)
+        private void ReleaseRivalWar(RivalWar w)
         {
             foreach (Npc n in w.A)
             {

@@ -88,7 +88,7 @@ namespace GTA4Overhaul
           Bus.Earn(Player, pay, 2);
           rep++; done++; Save();
           Ui.Msg("Your gang took care of " + targetName + ": +$" + pay + " (their cut " + cutPct + "%).");
-          Cancel2();
+          Settle();
         }
         else
         {
@@ -123,7 +123,7 @@ namespace GTA4Overhaul
         Bus.Earn(Player, pay, 2);
         rep++; done++; Save();
         Ui.Msg("Your sniper took out " + targetName + " where he was: +$" + pay + " (plain contract pay).");
-        Cancel2();
+        Settle();
         return;
       }
       if (Compat.Dead(target)) return;
@@ -307,7 +307,7 @@ namespace GTA4Overhaul
     }
 
     // The contract is settled: clean up quietly and wait a minute for the next one.
-    private void Cancel2()
+    private void Settle()
     {
       active = false;
       Util.DropBlip(ref areaBlip);
@@ -375,7 +375,7 @@ namespace GTA4Overhaul
           Bus.Earn(Player, pay, 2);
           rep++; done++; Save();
           Ui.Msg("The sniper took " + targetName + " out: +$" + pay + " (no bonuses).");
-          Cancel2();
+          Settle();
           return;
         }
 
@@ -558,7 +558,7 @@ namespace GTA4Overhaul
       if (Bus.TrustHit != null) Bus.TrustHit(4f, "a hit");
       rep++; done++; Save();
       Ui.Msg("Contract complete: +$" + pay + why + ". Reputation " + rep + ".");
-      Cancel2();
+      Settle();
     }
 
     private void DropEscort()
