@@ -206,7 +206,7 @@ namespace GTA4Overhaul
                 Collector c = null;
                 // Matching is by reference, so two turfs with equal names still get separate
                 // leaders.
-                foreach (var x in collectors) if ((object)x.T == (object)t) c = x;
+                foreach (var x in collectors) if (x.T == t) c = x;
                 float d = Ui.Dist2D(pl.Position, t.Pos);
                 // A leader appears within 130 m and is released beyond 230 m; the gap stops him
                 // spawning and despawning at the border. No leader spawns for Leader 3, or during
@@ -267,7 +267,7 @@ namespace GTA4Overhaul
                 return true;
             }
             foreach (var c in collectors)
-                if ((object)c.T == (object)t && c.B != null)
+                if (c.T == t && c.B != null)
                 {
                     try { c.B.RouteActive = true; } catch { }
                     Ui.Msg("Your district leader waits at the green blip (GPS on). Face him and press E: $" + (int)t.Accrued + ".");

@@ -373,7 +373,7 @@ namespace GTA4Overhaul
                     if (idle < 1) { Ui.Msg("Nobody idle in your crew."); return true; }
                     if (PendingExact("gang-dist")) { Ui.Msg("A crew is already distributing."); return true; }
                     // Starts at 72% plus the bonuses as a percentage, kept within 30-92.
-                    int odds = Math.Max(30, Math.Min(92, 72 + (int)Math.Round((double)((CrewOdds() + Rep.GangOddsBonus()) * 100f))));
+                    int odds = Math.Max(30, Math.Min(92, 72 + (int)Math.Round((CrewOdds() + Rep.GangOddsBonus()) * 100f)));
                     Queue("gang-dist", "Gang distributes in " + zone, 0, 35, rng.Next(100) < odds);
                     orders[orders.Count - 1].Zone = zone;
                     return true;

@@ -763,7 +763,7 @@ namespace GTA4Overhaul
         {
             // pct is the total factor (trend × event × zone) expressed as a percentage. ±15%
             // decides the HIGH or LOW label, while trend beyond ±0.03 decides the direction word.
-            int pct = (int)Math.Round((double)((Factor(d) - 1f) * 100f));
+            int pct = (int)Math.Round((Factor(d) - 1f) * 100f);
             string level = pct >= 15 ? "HIGH" : pct <= -15 ? "LOW" : "normal";
             string dir = trend[d] > 0.03f ? "rising" : trend[d] < -0.03f ? "falling" : "steady";
             return (pct >= 0 ? "+" : "") + pct + "% " + level + ", " + dir;
@@ -2215,7 +2215,7 @@ namespace GTA4Overhaul
                     List<string> box = new List<string>();
                     string title = menu == MenuKind.Dealer ? "DEALER" : menu == MenuKind.Customer ? "CUSTOMER" : "DEALERSHIP";
                     box.Add(title + "   Cash $" + Player.Money + "   Qty x" + qty
-                        + (menu == MenuKind.Dealer && Loyalty() > 0f ? "   Regular -" + (int)Math.Round((double)(Loyalty() * 100f)) + "%" : "")
+                        + (menu == MenuKind.Dealer && Loyalty() > 0f ? "   Regular -" + (int)Math.Round(Loyalty() * 100f) + "%" : "")
                         + (menu == MenuKind.Dealer && AngerMul() > 1f ? "   Word got around: +20%" : ""));
                     for (int i = 0; i < rows.Count; i++)
                     {

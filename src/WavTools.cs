@@ -42,7 +42,7 @@ namespace GTA4Overhaul
                 {
                     // Clamped because a gain below 1 could still round the value just outside
                     // 16-bit range.
-                    int s = (int)Math.Round((double)(BitConverter.ToInt16(scaled, i) * gain));
+                    int s = (int)Math.Round(BitConverter.ToInt16(scaled, i) * gain);
                     if (s > 32767) s = 32767;
                     else if (s < -32768) s = -32768;
                     scaled[i] = (byte)(s & 255);
