@@ -1290,7 +1290,7 @@ namespace GTA4Overhaul
             rows = new List<Row>();
             if (menu == MenuKind.Dealer)
             {
-                if (!hasBag) rows.Add(new Row { Kind = 0, Price = 250, Label = "Duffel bag (also upgrades weapon slots)" });
+                if (!hasBag) rows.Add(new Row { Kind = 0, Price = Cfg.BagPrice, Label = "Duffel bag (also upgrades weapon slots)" });
                 for (int d = 0; d < 6; d++)
                     rows.Add(new Row
                     {
@@ -1307,8 +1307,8 @@ namespace GTA4Overhaul
                         Price = Math.Max(1, (int)(Price(d) * Math.Min(1.6f, 0.8f * OwnBonus() * SellBoost()))),
                         Label = "SELL " + Cfg.DrugName[d] + " x" + stock[d] + " [" + MarketTag(d) + "]"
                     });
-                rows.Add(new Row { Kind = 10, Price = (int)(150f * (1f - ZoneDiscount())), Label = "Health pack (full health)" });
-                rows.Add(new Row { Kind = 11, Price = (int)(350f * (1f - ZoneDiscount())), Label = "Body armour (full)" });
+                rows.Add(new Row { Kind = 10, Price = (int)(Cfg.HealthPrice * (1f - ZoneDiscount())), Label = "Health pack (full health)" });
+                rows.Add(new Row { Kind = 11, Price = (int)(Cfg.ArmorPrice * (1f - ZoneDiscount())), Label = "Body armour (full)" });
                 if (hasBag)
                 {
                     int units = Total();
@@ -1340,7 +1340,7 @@ namespace GTA4Overhaul
                 for (int i = 0; i < Cfg.CarModel.Length; i++) rows.Add(new Row { Kind = 4, Arg = i, Price = Cfg.CarPrice[i], Label = "BUY " + Cfg.CarLabel[i] });
                 if (carOwned)
                 {
-                    if (carWrecked || !Compat.Ok(car)) rows.Add(new Row { Kind = 6, Price = 500, Label = "Recover personal vehicle" });
+                    if (carWrecked || !Compat.Ok(car)) rows.Add(new Row { Kind = 6, Price = Cfg.RecoverPrice, Label = "Recover personal vehicle" });
                     rows.Add(new Row { Kind = 7, Price = CarSellValue(), Label = "SELL personal car" });
                 }
             }
@@ -2493,8 +2493,8 @@ namespace GTA4Overhaul
             bool atSpray = false;
             foreach (SpotPlace s in MapBlips.Sprays()) if (Dist(v.Position, s.Pos) < 30f) atSpray = true;
             if (!atSpray) { Msg("Drive up to a Pay 'n' Spray to respray."); return; }
-            if (!Bus.CanPayLegal(Player, 300)) { Msg("Pay 'n' Spray wants clean money ($300) - launder first (F10)."); return; }
-            Bus.SpendLegal(Player, 300);
+            if (!Bus.CanPayLegal(Player, Cfg.ResprayPrice)) { Msg("Pay 'n' Spray wants clean money ($300) - launder first (F10)."); return; }
+            Bus.SpendLegal(Player, Cfg.ResprayPrice);
             int col = rng.Next(0, 90);
             if (col == Compat.PaintOf(v)) col = (col + 7) % 90;
             Compat.Paint(v, col);
