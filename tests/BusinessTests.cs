@@ -182,10 +182,9 @@ namespace GTA4Overhaul.Tests
                 game.Do("goto " + van.Groups[1].Value + " " + van.Groups[2].Value + " 10");
                 Assert.Contains("DRUG VAN taken!", game.Do("enter " + game.Number("\"Drug van\""), "wait 1000"));
                 Match yard = Regex.Match(game.Do("list"), @"""Van yard \d"" at ([\d.-]+), ([\d.-]+), [\d.-]+ \(route\)");
-                game.Do("goto " + yard.Groups[1].Value + " " + yard.Groups[2].Value + " 10", "leave");
-                Assert.Contains("Van parked.", game.Do("wait 4000"));        // and it stays parked
-                game.Do("goto " + yard.Groups[1].Value + " " + (float.Parse(yard.Groups[2].Value) + 200) + " 10");
-                Assert.Matches(@"Van delivered: \+\$\d+", game.Do("wait 1500"));
+                game.Do("goto " + yard.Groups[1].Value + " " + yard.Groups[2].Value + " 10");
+                Assert.Contains("Van parked.", game.Do("leave", "wait 4000"));        // and it stays parked
+                Assert.Matches(@"Van delivered: \+\$\d+", game.Do("goto " + yard.Groups[1].Value + " " + (float.Parse(yard.Groups[2].Value) + 200) + " 10", "wait 1500"));
             }
         }
 

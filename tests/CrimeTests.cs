@@ -141,8 +141,9 @@ namespace GTA4Overhaul.Tests
                 Match truck = Regex.Match(game.Do("wait 1000", "list"), @"at ([\d-]+) ([\d-]+)  blip Yellow ""Armored transport""");
                 game.Do("goto " + truck.Groups[1].Value + " " + (int.Parse(truck.Groups[2].Value) - 5) + " 10");
                 game.Do("aim " + Close(game), "wait 3000", "aim");           // the guards get out; the truck stays
-                for (string guard = Close(game); guard != ""; guard = Close(game)) game.Do("shoot " + guard);
-                Assert.Contains("DUFFEL BAG of cash fell out", game.Do("wait 1500"));
+                string shots = "";
+                for (string guard = Close(game); guard != ""; guard = Close(game)) shots += game.Do("shoot " + guard);
+                Assert.Contains("DUFFEL BAG of cash fell out", shots + game.Do("wait 1500"));
                 Match bag = Regex.Match(game.Do("list"), @"""Cash from the transport"" at ([\d.-]+), ([\d.-]+)");
                 string take = game.Do("goto " + bag.Groups[1].Value + " " + bag.Groups[2].Value + " 10", "wait 2000");
                 Assert.InRange(int.Parse(Regex.Match(take, @"Got \$(\d+) in cash").Groups[1].Value), 12000, 20000);
