@@ -143,9 +143,10 @@ namespace GTA4Overhaul.Tests
                 game.Do("aim " + Close(game), "wait 3000", "aim");           // the guards get out; the truck stays
                 string shots = "";
                 for (string guard = Close(game); guard != ""; guard = Close(game)) shots += game.Do("shoot " + guard);
-                Assert.Contains("DUFFEL BAG of cash fell out", shots + game.Do("wait 1500"));
+                string take = shots + game.Do("wait 1500");
+                Assert.Contains("DUFFEL BAG of cash fell out", take);
                 Match bag = Regex.Match(game.Do("list"), @"""Cash from the transport"" at ([\d.-]+), ([\d.-]+)");
-                string take = game.Do("goto " + bag.Groups[1].Value + " " + bag.Groups[2].Value + " 10", "wait 2000");
+                if (bag.Success) take += game.Do("goto " + bag.Groups[1].Value + " " + bag.Groups[2].Value + " 10", "wait 2000");   // else it fell at the player's feet
                 Assert.InRange(int.Parse(Regex.Match(take, @"Got \$(\d+) in cash").Groups[1].Value), 12000, 20000);
             }
         }
