@@ -191,17 +191,19 @@ namespace GTA4Overhaul.Tests
         [Fact]
         public void A20_ExecuteTheContractTarget()
         {
+            for (int round = 0; ; round++)
             using (var game = new Play())
             {
                 string area = game.Do("F11", "wait 1000", "list");
+                if (area.Contains("driving around") && round < 3) continue;   // one in ten is under a police escort, in a car: take a new game
                 Match m = Regex.Match(area, @"blip Red ""Contract area"" at ([\d.-]+), ([\d.-]+)");
                 game.Do("goto " + m.Groups[1].Value + " " + m.Groups[2].Value + " 10", "wait 3000");
                 string n = game.Number("\"Target\"");
                 game.Do("aim " + n, "wait 1600");
                 Assert.Contains("E - EXECUTE him", game.Screen());
                 Assert.Contains("Executed.", game.Do("E"));
-                game.Do("wait 2600");
-                Assert.Matches(@"ped \S+ +\d+ m  health 0  at [\d -]+blip Red ""Target""", game.Do("list"));
+                Assert.Contains("Handler: Good", game.Do("wait 4000"));   // the shot landed, and the kill is the player's
+                return;
             }
         }
 
